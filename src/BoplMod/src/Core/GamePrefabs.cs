@@ -1,0 +1,37 @@
+using BoplFixedMath;
+using UnityEngine;
+
+namespace MiraVia.Core
+{
+    /// <summary>
+    /// Oyunun hazir prefablarini bulup yeniden kullanmak icin.
+    /// </summary>
+    internal static class GamePrefabs
+    {
+        /// <summary>
+        /// ShootDuplicator yeteneginin kullandigi Boulder prefabi.
+        /// </summary>
+        private static Boulder boulder;
+        public static Boulder Boulder { get { Find(); return boulder; } }
+
+        /// <summary>
+        /// Prefab, Steam'in yetenek ikonlari listesindeki nesnelerden okunur.
+        /// Liste henuz bos ise bir sonraki eriste tekrar denenir.
+        /// </summary>
+        private static void Find()
+        {
+            if (boulder != null) return;
+
+            NamedSpriteList ikonlar = SteamManager.instance != null ? SteamManager.instance.abilityIcons : null;
+            if (ikonlar == null || ikonlar.sprites == null) return;
+
+            foreach (NamedSprite sprite in ikonlar.sprites)
+            {
+                GameObject cevre = sprite.associatedGameObject;
+                if (cevre == null) continue;
+                ShootDuplicator bolunucu = cevre.GetComponent<ShootDuplicator>();
+                if (bolunucu != null && bolunucu.boulderPrefab != null) boulder = bolunucu.boulderPrefab;
+            }
+        }
+    }
+}
