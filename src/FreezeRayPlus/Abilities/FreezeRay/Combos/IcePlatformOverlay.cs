@@ -1,5 +1,4 @@
 using UnityEngine;
-using MiraVia.Combos;
 
 namespace MiraVia.Abilities.FreezeRay.Combos
 {
