@@ -134,7 +134,7 @@ namespace MiraVia.Abilities.FreezeRay
                         return;
                     }
                     bool charging = beam != null && BeamOvercharge.IsCharging(beam);
-                    FreezePlayer(collision.gameObject, collision, charging ? FrozenPlayer.Kind.BeamOvercharge : briefPlayerFreeze ? FrozenPlayer.Kind.Brief : FrozenPlayer.Kind.Normal);
+                    FreezePlayer(collision.gameObject, collision, charging ? FrozenPlayer.Kind.BeamMelt : briefPlayerFreeze ? FrozenPlayer.Kind.Brief : FrozenPlayer.Kind.Normal);
                     return;
                 }
             }

@@ -48,7 +48,7 @@ namespace MiraVia.Abilities.FreezeRay
 			if (Collision != null) Collision.SetInvulnerable(true, 1048576u);
 			// Leave the beam be until the cold lets go — overcharging waits.
 			if (beam != null) BeamOvercharge.OnBeamFrozen(beam);
-			Visual = IceBlock.Create(this, Go, Type == Kind.BeamMelt ? IceBlock.Style.Melt : IceBlock.Style.Player);
+			Visual = IceBlock.Create(this, Go, Type == Kind.BeamMelt ? IceBlock.Style.Melting : IceBlock.Style.Player);
 			IceSounds.Play(IceSounds.Kind.Freeze);
 		}
 

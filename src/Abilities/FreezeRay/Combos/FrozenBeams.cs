@@ -22,7 +22,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
 
         public static bool IsFiring(Beam beam)
         {
-            return beam != null && !beam.IsDestroyed && stateRef(beam) == BeamState.FIRING;
+            return beam != null && !beam.IsDestroyed && stateRef(beam) == BeamState.ContinuousBeam;
         }
 
         public static bool IsFrozen(Beam beam)

@@ -16,7 +16,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
         {
             Fix half = side * (Fix)0.5;
             Boulder boulder = IceBoulders.Create(Center(frontCenter, side), half, half,
-                half * (Fix)0.15, raised: true, PlatformType.DEFAULT);
+                half * (Fix)0.15, pinned: true, PlatformType.DEFAULT);
             if (boulder == null) return null;
             StickyRoundedRectangle platform = boulder.GetComponent<StickyRoundedRectangle>();
             stands.Add(new Stand { Platform = platform, Owner = owner });
@@ -56,7 +56,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             {
                 if (stands[i].Platform != platform) continue;
                 stands.RemoveAt(i);
-                IceBoulders.Destroy(platform, spawnIceForm: true);
+                IceBoulders.Destroy(platform, pinned: true);
             }
         }
 

@@ -65,7 +65,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             Fix h = FreezeTuning.IceSurfaceHalfHeight;
             Vec2 center = new Vec2(waterHitPos.x, SceneBounds.WaterHeight + FreezeTuning.IceSurfaceTop - h);
             Boulder b = IceBoulders.Create(center, FreezeTuning.IceSurfaceHalfWidth, h,
-                h * (Fix)0.5, raised: true, PlatformType.SLIPPERY);
+                h * (Fix)0.5, pinned: true, PlatformType.SLIPPERY);
             if (b == null) return;
             Sheet sheet = new Sheet
             {
@@ -96,7 +96,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
                 IceVisuals.ShatterPlatform(sheet.Platform);
                 IceSounds.Play(IceSounds.Kind.Shatter);
             }
-            IceBoulders.Destroy(sheet.Platform, spawnIceForm: true);
+            IceBoulders.Destroy(sheet.Platform, pinned: true);
         }
 
         public static void Tick(Fix dt, bool timeStopped)

@@ -1,3 +1,4 @@
+using BoplFixedMath;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -66,7 +67,7 @@ internal sealed class TeslaIceVisual : MonoBehaviour
         Tint(node.gameObject, true);
         var shell = new GameObject("IceShell").AddComponent<SpriteRenderer>();
         shell.transform.SetParent(transform, false);
-        shell.sprite = IceArt.Cube(1f);
+        shell.sprite = IceArt.Cube(1f, 0);
         shell.color = new Color(1f, 1f, 1f, 0.7f);
         shells.Add(new Shell { Node = node, Ren = shell });
         ApplySorting();
@@ -83,7 +84,7 @@ internal sealed class TeslaIceVisual : MonoBehaviour
                 order = Mathf.Max(order, r.sortingOrder + 3);
             }
 
-            if (glazeIt) glazes.Add(IceGlaze.Add(r));
+            if (glazeIt) glazes.Add(IceGlaze.Add(r, 0.55f));
         }
 
         ApplySorting();

@@ -361,7 +361,7 @@ internal static class IceTesla
 			{
 				End(coil, coil.HeatLevel > Fix.Zero
 					? IceBlock.EndEffect.Melted
-					: IceBlock.EndEffect.Thawed);
+					: IceBlock.EndEffect.Thaw);
 				coils.RemoveAt(i);
 				continue;
 			}
@@ -454,7 +454,7 @@ internal static class IceTesla
 		if (effect != IceBlock.EndEffect.None)
 			IceSounds.Play(effect == IceBlock.EndEffect.Melted
 				? IceSounds.Kind.Melt
-				: IceSounds.Kind.Thaw, 1f);
+				: IceSounds.Kind.Shatter, 1f);
 	}
 
 	public static void ResetAll()
