@@ -647,4 +647,12 @@ namespace MiraVia.Abilities.FreezeRay
         private static bool Prefix(SlimeController __instance)
             => !FreezeManager.HasSkips || !FreezeManager.ShouldSkip(__instance);
     }
+
+    // Donmus oyuncuya carpan sey buzu kirar ya da oyuncuyu iter; oyunun kendi islemesi atlanir.
+    [HarmonyPatch(typeof(PlayerCollision), "OnCollide")]
+    internal static class Patch_PlayerCollision_OnCollide
+    {
+        private static bool Prefix(PlayerCollision __instance, CollisionInformation collision)
+            => !FreezeManager.TryHandleFrozenPlayerCollision(__instance, collision);
+    }
 }
