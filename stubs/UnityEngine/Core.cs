@@ -139,7 +139,6 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public Transform transform => (Transform)comps[0];
         public GameObject gameObject => this;
-        public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, new Type[0]) { }
@@ -187,7 +186,6 @@ namespace UnityEngine
         public T GetComponent<T>() => comps.OfType<T>().FirstOrDefault();
         public Component GetComponent(Type type) => comps.FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponents<T>() => comps.OfType<T>().ToArray();
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
@@ -224,7 +222,6 @@ namespace UnityEngine
         public T GetComponent<T>() => go.GetComponent<T>();
         public Component GetComponent(Type type) => go.GetComponent(type);
         public T[] GetComponents<T>() => go.GetComponents<T>();
-        public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>();
@@ -308,7 +305,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; internal set; }
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public static partial class Debug
@@ -321,12 +317,10 @@ namespace UnityEngine
 
     public static partial class Random
     {
-        static System.Random rng = new System.Random(1);
-        public static void InitState(int seed) => rng = new System.Random(seed);
+        static readonly System.Random rng = new System.Random(1);
         public static float value => (float)rng.NextDouble();
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : rng.Next(minInclusive, maxExclusive);
-        public static Vector2 insideUnitCircle { get { float a = Range(0f, 2f * Mathf.PI), r = Mathf.Sqrt(value); return new Vector2(Mathf.Cos(a) * r, Mathf.Sin(a) * r); } }
     }
 
     public partial struct LayerMask
@@ -360,7 +354,7 @@ namespace UnityEngine
         public static void Step(float dt)
         {
             Time.deltaTime = Time.unscaledDeltaTime = dt;
-            Time.time += dt; Time.unscaledTime += dt; Time.frameCount++;
+            Time.time += dt; Time.unscaledTime += dt;
             foreach (var t in timers.Where(t => t.due <= Time.time).ToList()) { timers.Remove(t); try { t.act(); } catch (Exception e) { Report(e); } }
             var all = Object.live.OfType<MonoBehaviour>().ToList();
             foreach (var b in all) if (b.isActiveAndEnabled && b.awoken && !b.started) { b.started = true; b.Call("Start"); }
@@ -376,8 +370,6 @@ namespace UnityEngine.SceneManagement
     {
         public string name { get; internal set; }
         public int buildIndex { get; internal set; }
-        public bool isLoaded => name != null;
-        public bool IsValid() => name != null;
     }
 
     public static partial class SceneManager

@@ -28,8 +28,6 @@ namespace UnityEngine
             parent0.children.Remove(this);
             parent0.children.Insert(Mathf.Clamp(index, 0, parent0.children.Count), this);
         }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public bool IsChildOf(Transform parent) { for (var t = this; t != null; t = t.parent0) if (t == parent) return true; return false; }
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -69,9 +67,8 @@ namespace UnityEngine
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parent0 == null ? localScl : Vector3.Scale(parent0.lossyScale, localScl);
 
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 position)
         {
@@ -91,11 +88,9 @@ namespace UnityEngine
             foreach (var part in n.Split('/')) if ((t = t.children.Find(c => c.name == part)) == null) return null;
             return t;
         }
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
         public void Rotate(float xAngle, float yAngle, float zAngle) => localRot = localRot * Quaternion.Euler(xAngle, yAngle, zAngle);
         public void Rotate(Vector3 eulers) => Rotate(eulers.x, eulers.y, eulers.z);
-        public void Translate(Vector3 translation) => position += translation;
     }
 
     public sealed partial class RectTransform
