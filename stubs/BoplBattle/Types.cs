@@ -55,10 +55,10 @@ public partial class AbilityGridEntry : MonoBehaviour { }
 public partial class AudioManager : MonoBehaviour { }
 public partial class ShakableCamera : MonoBehaviour { }
 public partial class FixTransform : MonoBehaviour { }
-public partial class DPhysicsBox : MonoBehaviour { }
-public partial class DPhysicsCircle : MonoBehaviour { }
-public partial class DPhysicsRoundedRect : MonoBehaviour { }
-public partial class StickyRoundedRectangle : MonoBehaviour { }
+public partial class DPhysicsBox : DPhysicsCollider { }
+public partial class DPhysicsCircle : DPhysicsCollider { }
+public partial class DPhysicsRoundedRect : DPhysicsCollider { }
+public partial class StickyRoundedRectangle : MonoUpdatable { }
 public partial class InterruptableAudio : MonoBehaviour { }
 public partial class NamedSpriteList : ScriptableObject { }
 public partial class LocalizationTable : ScriptableObject { }
