@@ -38,6 +38,8 @@ public static partial class Updater
     public static void PreLevelLoad()
     {
         inited.RemoveWhere(m => m == null);
+        GameTime.timeStopperId = 0;
+        GameTime.PlayerTimeScale = Fix.One;
         DetPhysics.Get().ResetLevel();
     }
 
