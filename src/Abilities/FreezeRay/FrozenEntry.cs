@@ -198,7 +198,7 @@ namespace MiraVia.Abilities.FreezeRay
 				var drag = FreezeTuning.SlideDragPerTick;
 				// The block starts out still; the drag slows whatever push
 				// it gets later.
-				PhysicsUtil.EditBody(col, b =>
+				PhysicsUtil.EditBody(col, (ref PhysicsBody b) =>
 				{
 					b.velocity = Vec2.zero;
 					b.angularVelocity = Fix.Zero;
@@ -236,7 +236,7 @@ namespace MiraVia.Abilities.FreezeRay
 			var gravity = savedGravityScale;
 			var air = savedAirDrag;
 			var rot = savedRotationalDrag;
-			PhysicsUtil.EditBody(physicsCollider, b =>
+			PhysicsUtil.EditBody(physicsCollider, (ref PhysicsBody b) =>
 			{
 				b.gravityScale = gravity;
 				b.airDrag = air;
@@ -269,7 +269,7 @@ namespace MiraVia.Abilities.FreezeRay
 		public void HoldAgainstForces()
 		{
 			if (!physicsFrozen || pinned || !PhysicsUtil.IsAlive(physicsCollider)) return;
-			PhysicsUtil.EditBody(physicsCollider, b =>
+			PhysicsUtil.EditBody(physicsCollider, (ref PhysicsBody b) =>
 			{
 				b.force = Vec2.zero;
 				b.gravityScale = Fix.Zero;
