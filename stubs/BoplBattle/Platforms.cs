@@ -19,6 +19,15 @@ public partial class StickyRoundedRectangle
 
     /// <summary>The surface normal under the body.</summary>
     public Vec2 currentNormal(PlayerBody body) => rr.Geo.Normal(body.GetComponent<FixTransform>().position);
+
+    /// <summary>Stand-in: a player's place on the top surface, localPos along the platform, radius above it.</summary>
+    public Vec2 PositionFromLocalPlayerPos(Fix localPos, Fix radius)
+    {
+        var g = rr.Geo;
+        return g.center + g.axis * localPos + Vec2.MulByI(g.axis) * (g.ext.y + g.radius + radius);
+    }
+
+    public Vec2 forwardsDirection(PlayerBody body) => rr.Geo.axis;
 }
 
 public partial class ShakablePlatform

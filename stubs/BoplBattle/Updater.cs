@@ -7,6 +7,7 @@ using UnityEngine;
 public abstract partial class MonoUpdatable
 {
     public bool IsDestroyed => this == null;
+    public int HierarchyNumber => GetInstanceID();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual bool IsEnabled() => enabled && gameObject.activeInHierarchy;
