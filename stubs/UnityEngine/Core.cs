@@ -37,7 +37,12 @@ namespace UnityEngine
             else obj.DestroyNow();
         }
         public static void DestroyImmediate(Object obj) => Destroy(obj);
-        public static void DontDestroyOnLoad(Object target) { }
+        internal static readonly HashSet<GameObject> kept = new HashSet<GameObject>();
+        public static void DontDestroyOnLoad(Object target)
+        {
+            var go = target is Component c ? c.gameObject : target as GameObject;
+            if (go != null) kept.Add(go.transform.root.gameObject);
+        }
 
         internal virtual void DestroyNow() { destroyed = true; live.Remove(this); }
 
@@ -382,7 +387,13 @@ namespace UnityEngine.SceneManagement
         public static Scene LoadSceneStandIn(string sceneName, int buildIndex = 0, LoadSceneMode mode = LoadSceneMode.Single)
         {
             var s = new Scene { name = sceneName, buildIndex = buildIndex };
-            if (mode == LoadSceneMode.Single) active = s;
+            if (mode == LoadSceneMode.Single)
+            {
+                active = s;
+                // The old scene's objects go, but those kept by DontDestroyOnLoad.
+                foreach (var go in Object.live.OfType<GameObject>().Where(g => g.transform.parent == null && !Object.kept.Contains(g)).ToList())
+                    Object.DestroyImmediate(go);
+            }
             sceneLoaded?.Invoke(s, mode);
             return s;
         }
