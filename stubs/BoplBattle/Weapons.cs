@@ -9,7 +9,8 @@ public partial class Beam
 {
     public int HierarchyNumber;
     public Fix chargeTime = (Fix)0.5, maxBeamTime = (Fix)3L, shrinkTime = (Fix)0.3, beamScale = Fix.One;
-    public Vec2 firepointOffset, direction = new Vec2(Fix.One, Fix.Zero);
+    public Fix firepointDistance = (Fix)1.5;
+    public Vec2 direction = new Vec2(Fix.One, Fix.Zero);
     private BeamState state = BeamState.CreatingBeam;
     private bool onFirstFrame = true;
     private Fix timeSinceBeamStart;
@@ -84,8 +85,12 @@ public partial class Beam
     private void UpdateBeam()
     {
         FixTransform ft = GetComponent<FixTransform>();
-        Vec2 origin = (ft != null ? ft.position : Vec2.zero) + firepointOffset;
-        beamIndex = DetPhysics.Get().AddBeam(origin, direction, beamScale, HierarchyNumber, playerInfo.playerId);
+        Vec2 origin = (ft != null ? ft.position : Vec2.zero) + direction * firepointDistance;
+        beamIndex = DetPhysics.Get().AddBeam(new DetPhysics.BeamBody
+        {
+            id = HierarchyNumber, ownerId = playerInfo.playerId, position = origin, direction = direction, scale = beamScale,
+            colors = new DetPhysics.BeamColors { orange = new Color(1f, 0.5f, 0f), yellow = new Color(1f, 0.9f, 0.2f) }
+        });
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
