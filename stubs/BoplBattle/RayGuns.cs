@@ -82,7 +82,7 @@ public partial class ShootDuplicator : IGun
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, int playerId, bool alreadyHitWater)
     {
-        RaycastInformation hit = RayGun.Cast(firepointFIX, directionFIX, maxDistance, alreadyHitWater ? collisionMaskNoWater : collisionMask, tripleRaycastRadius);
+        RaycastInformation hit = RayGun.Cast(firepointFIX, directionFIX, maxDistance, alreadyHitWater ? collisionMaskNoWater : collisionMask, tripleRaycastRadius, alreadyHitWater ? null : gameObject);
         spawnRayCastEffect((Vector2)firepointFIX, (Vector2)directionFIX, (float)(hit ? hit.nearDist : maxDistance), hit, alreadyHitWater);
         hasFired = true;
         if (!hit || hit.pp.fixTrans == null) return;
@@ -145,7 +145,7 @@ public partial class ShootQuantum : IGun
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, int playerId, bool alreadyHitWater)
     {
-        RaycastInformation hit = RayGun.Cast(firepointFIX, directionFIX, maxDistance, collisionMask, Fix.Zero);
+        RaycastInformation hit = RayGun.Cast(firepointFIX, directionFIX, maxDistance, collisionMask, Fix.Zero, alreadyHitWater ? null : gameObject);
         spawnRayCastEffect((Vector2)firepointFIX, (Vector2)directionFIX, (float)(hit ? hit.nearDist : maxDistance), hit, (Vector2)(-directionFIX), alreadyHitWater);
         hasFired = true;
         if (hit) BlinkObject(hit);
@@ -184,12 +184,19 @@ public partial class ShootQuantum : IGun
 static class RayGun
 {
     // A barrel inside a platform hits that platform; else the closest hit along the ray.
-    public static RaycastInformation Cast(Vec2 origin, Vec2 dir, Fix dist, LayerMask mask, Fix tripleRadius)
+    // The shooter (when given) is hidden during the cast so the ray leaves it.
+    public static RaycastInformation Cast(Vec2 origin, Vec2 dir, Fix dist, LayerMask mask, Fix tripleRadius, GameObject shooter = null)
     {
         DetPhysics det = DetPhysics.Get();
         RaycastInformation hit = det.PointCheckAllRoundedRects(origin);
         if (hit) return hit;
-        return tripleRadius > Fix.Zero ? det.RaycastToClosestTriple(origin, dir, dist, mask, tripleRadius)
-                                       : det.RaycastToClosest(origin, dir, dist, mask);
+        bool hide = shooter != null && shooter.activeSelf;
+        if (hide) shooter.SetActive(false);
+        try
+        {
+            return tripleRadius > Fix.Zero ? det.RaycastToClosestTriple(origin, dir, dist, mask, tripleRadius)
+                                           : det.RaycastToClosest(origin, dir, dist, mask);
+        }
+        finally { if (hide) shooter.SetActive(true); }
     }
 }
