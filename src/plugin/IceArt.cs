@@ -384,7 +384,7 @@ internal static class IceArt
         if (!cubeBase.TryGetValue(S, out var basePix))
         {
             basePix = new Color[S * S];
-            var start = new Vector2(6, 6) * u, end = new Vector2(104, 104) * u;
+            Vector2 start = new Vector2(6, 6) * u, end = new Vector2(104, 104) * u;
             DrawCrystalBlock(basePix, S, S, start, end, depth: 18f * u, edge: 2.2f * u, scale: u);
             cubeBase[S] = basePix;
         }

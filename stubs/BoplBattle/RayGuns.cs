@@ -11,7 +11,8 @@ public partial interface IGun
 public partial class ShootScaleChange : IGun
 {
     public LayerMask collisionMask, collisionMaskNoWater;
-    public ParticleSystem RaycastParticlePrefab;
+    public ParticleSystem RaycastParticlePrefab, rayHitParticle;
+    public GameObject WaterRing;
     private ParticleSystem rayParticle;
     public Fix maxDistance = (Fix)100L;
     // > 0 grows, < 0 shrinks (also the growth handed to a black hole).
