@@ -7,7 +7,6 @@ using UnityEngine;
 // The player's beam: charges (CreatingBeam), fires while the ability button is held (ContinuousBeam), then shrinks away.
 public partial class Beam
 {
-    public int HierarchyNumber;
     public Fix chargeTime = (Fix)0.5, maxBeamTime = (Fix)3L, shrinkTime = (Fix)0.3, beamScale = Fix.One;
     public Fix firepointDistance = (Fix)1.5;
     public Vec2 direction = new Vec2(Fix.One, Fix.Zero);
@@ -27,7 +26,6 @@ public partial class Beam
         state = BeamState.CreatingBeam;
         onFirstFrame = true;
         timeSinceBeamStart = Fix.Zero;
-        if (HierarchyNumber == 0) HierarchyNumber = GetInstanceID() & 0x7fffffff;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
