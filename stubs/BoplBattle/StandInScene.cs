@@ -4,7 +4,7 @@ using BoplFixedMath;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
-public static class StandInScene
+public static partial class StandInScene
 {
     public static readonly Fix Dt = Fix.One / (Fix)60;
     static NamedSpriteList main, demo;
