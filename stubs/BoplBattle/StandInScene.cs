@@ -28,6 +28,7 @@ public static partial class StandInScene
                 g.rayHitParticle = Particle("RayHitParticle", new Color(1f, 0.8f, 0.2f));
                 g.WaterRing = Prefab("WaterRing");
             })));
+            list.sprites.Add(Entry("Duplicator", Duplicator()));
         }
         var steam = new GameObject("SteamManager");
         Object.DontDestroyOnLoad(steam);
@@ -37,15 +38,23 @@ public static partial class StandInScene
 
     static NamedSprite Entry(string name, GameObject prefab)
     {
-        var icon = Sprite.Create(new Texture2D(64, 64), new Rect(0, 0, 64, 64), new Vector2(32, 28), 50f);
+        var icon = Sprite.Create(new Texture2D(64, 64), new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.4375f), 50f);
         return new NamedSprite(name, icon, prefab, true);
     }
 
+    static Transform assets;
+
+    // A prefab is an asset, out of the scene: active itself, under an inactive holder, so its clones are active.
     static GameObject Prefab(string name)
     {
+        if (assets == null)
+        {
+            assets = new GameObject("Assets").transform;
+            assets.gameObject.SetActive(false);
+            Object.DontDestroyOnLoad(assets);
+        }
         var go = new GameObject(name);
-        go.SetActive(false);
-        Object.DontDestroyOnLoad(go);
+        go.transform.SetParent(assets, false);
         return go;
     }
 
