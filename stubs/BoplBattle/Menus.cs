@@ -52,7 +52,7 @@ public partial class AbilityGrid
     private AbilityGridEntry[] grid;
     private int rows;
     private float entrySize = 100f;
-    private bool usesKeyboardAndMouse = true;
+    internal bool usesKeyboardAndMouse = true;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Awake()
@@ -101,7 +101,7 @@ public partial class AudioManager
     private static AudioManager instance;
     public Sound[] sounds = new Sound[0];
     public float sfxVolume = 1f;
-    private float currentMasterVolume = 1f;
+    internal float currentMasterVolume = 1f;
     public readonly List<string> played = new List<string>(); // stand-in: names played, in order
     InterruptableAudio lastInterruptable;
     int interruptablePlays;
