@@ -31,10 +31,11 @@ public static partial class StandInScene
         return am;
     }
 
-    /// <summary>A loose rock with a body and a sprite.</summary>
+    /// <summary>A thrown rock (Projectile layer) with a body and a sprite.</summary>
     public static GameObject Rock(Vec2 position)
     {
         var go = new GameObject("Rock");
+        go.layer = LayerMask.NameToLayer("Projectile");
         go.AddComponent<FixTransform>().position = position;
         go.AddComponent<DPhysicsCircle>().radius = (Fix)0.5;
         go.AddComponent<BoplBody>();
