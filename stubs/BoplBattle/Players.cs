@@ -59,6 +59,7 @@ public partial class PlayerHandler
         ft.position = position;
         var circle = go.AddComponent<DPhysicsCircle>();
         circle.radius = (Fix)0.5;
+        circle.gravityScale = Fix.Zero; // the player's own physics moves it, not DetPhysics' gravity
         var body = go.AddComponent<PlayerBody>();
         body.prevPosition = position;
         go.AddComponent<PlayerPhysics>();
