@@ -34,7 +34,7 @@ public class FrozenTests
     [Fact]
     public void FrozenPlayerIsHeldUntilPlayerFreezeTime()
     {
-        var d = Landed();
+        var d = Game.Duel(); // the target is still in the air, jumping
         var body = d.target.GetComponent<PlayerBody>();
         body.selfImposedVelocity = V(2, 5);
         var held = At(d.target);
@@ -51,7 +51,9 @@ public class FrozenTests
         Assert.True(body.IsEnabled());
         Assert.False(Pc(d.target).IsInvulnerable);
         Assert.Equal(V(2, 5), body.selfImposedVelocity);
-        StandInScene.Tick(120);
+        StandInScene.Tick();
+        Assert.True(At(d.target).x > held.x && At(d.target).y > held.y); // the jump goes on
+        StandInScene.Tick(119);
         Assert.Empty(Object.FindObjectsOfType<IceBlock>());
     }
 
@@ -115,7 +117,7 @@ public class FrozenTests
             StandInScene.Tick(2);
         }
         Assert.Equal(6, Entry(d.target).MashCount);
-        StandInScene.Tick(180 - 5 - 24 - 60); // six growing steps: 0.15 .. 0.24 s, over 1.1 s in all
+        StandInScene.Tick(91); // 2 s in all: six presses (0.15 s, each x1.1) took 1.16 s off the 3
         Assert.False(FreezeManager.IsFrozen(d.target));
     }
 
@@ -133,7 +135,7 @@ public class FrozenTests
     }
 
     [Fact]
-    public void BounceBallPlayerFreezesAsRockThatNoHitOrJumpShortens()
+    public void BounceBallPlayerFreezesAsRockThatNeitherRefreshesNorMashes()
     {
         var d = Landed();
         d.target.AddComponent<BounceBall>();
