@@ -28,6 +28,7 @@ public partial class FixTransform
         var go = (GameObject)Object.Instantiate(prefab.gameObject);
         var ft = go.GetComponent<FixTransform>();
         if (ft != null) ft.position = position;
+        go.SetActive(true); // a parked (inactive) prefab's copy is put into the level
         return go.GetComponent<T>();
     }
 }

@@ -42,7 +42,11 @@ public partial class PlayerHandler
     readonly List<Player> players = new List<Player>();
 
     public static PlayerHandler Get() => instance ?? (instance = new PlayerHandler());
-    public List<Player> PlayerList() => players;
+    public List<Player> PlayerList()
+    {
+        players.RemoveAll(p => p.Slime == null); // stand-in: players of an unloaded scene are gone
+        return players;
+    }
     public Player GetPlayer(int id)
     {
         foreach (var p in players) if (p.Id == id) return p;
@@ -59,6 +63,7 @@ public partial class PlayerHandler
         ft.position = position;
         var circle = go.AddComponent<DPhysicsCircle>();
         circle.radius = (Fix)0.5;
+        circle.gravityScale = Fix.Zero; // PlayerPhysics gives the player its gravity
         var body = go.AddComponent<PlayerBody>();
         body.prevPosition = position;
         go.AddComponent<PlayerPhysics>();
