@@ -11,10 +11,10 @@ public static partial class StandInScene
         var go = Prefab("Boulder");
         go.layer = LayerMask.NameToLayer("wall");
         go.AddComponent<FixTransform>();
-        go.AddComponent<DPhysicsRoundedRect>();
+        go.AddComponent<DPhysicsRoundedRect>().gravityScale = Fix.One;
         go.AddComponent<BoplBody>();
         go.AddComponent<StickyRoundedRectangle>();
-        go.AddComponent<SpriteRenderer>();
+        go.AddComponent<SpriteRenderer>().sprite = Entry("rock", null).sprite;
         var boulder = go.AddComponent<Boulder>();
         return Gun<ShootDuplicator>("Duplicator", g => g.boulderPrefab = boulder);
     }

@@ -5,38 +5,9 @@ using UnityEngine;
 
 public static partial class StandInScene
 {
-    /// <summary>The Duplicator ray in the ability list, holding the game's Boulder prefab (made once).</summary>
+    /// <summary>The game's Boulder prefab, held by the Duplicator ray in the ability list.</summary>
     public static Boulder BoulderPrefab()
-    {
-        var list = AbilityLists();
-        foreach (var s in list.sprites)
-        {
-            var d = s.associatedGameObject != null ? s.associatedGameObject.GetComponent<ShootDuplicator>() : null;
-            if (d != null && d.boulderPrefab != null) return d.boulderPrefab;
-        }
-        var go = Prefab("Boulder");
-        go.layer = LayerMask.NameToLayer("wall");
-        go.AddComponent<FixTransform>();
-        go.AddComponent<DPhysicsRoundedRect>().gravityScale = Fix.One;
-        go.AddComponent<StickyRoundedRectangle>();
-        go.AddComponent<BoplBody>();
-        go.AddComponent<SpriteRenderer>().sprite = Entry("rock", null).sprite;
-        var boulder = go.AddComponent<Boulder>();
-        list.sprites.Add(Entry("Duplicator", Gun<ShootDuplicator>("Duplicator", g => g.boulderPrefab = boulder)));
-        return boulder;
-    }
-
-    /// <summary>The sea: a wide body on the Water layer whose top is the water line.</summary>
-    public static GameObject Water()
-    {
-        var go = new GameObject("Water");
-        go.layer = LayerMask.NameToLayer("Water");
-        go.AddComponent<FixTransform>().position = new Vec2(Fix.Zero, SceneBounds.WaterHeight - (Fix)5);
-        var box = go.AddComponent<DPhysicsBox>();
-        box.extents = new Vec2((Fix)200, (Fix)5);
-        box.inverseMass = Fix.Zero;
-        return go;
-    }
+        => AbilityLists().sprites.Find(s => s.name == "Duplicator").associatedGameObject.GetComponent<ShootDuplicator>().boulderPrefab;
 
     /// <summary>The player's Macho ability, with its boulder palette (grass, snow, ice).</summary>
     public static MachoThrow2 Macho(GameObject player)
