@@ -4,7 +4,7 @@ using UnityEngine;
 
 public static partial class StandInScene
 {
-    static GameObject Body(string name, string layer, Vec2 position, Fix radius)
+    static GameObject LayerCircle(string name, string layer, Vec2 position, Fix radius)
     {
         var go = new GameObject(name) { layer = LayerMask.NameToLayer(layer) };
         go.AddComponent<FixTransform>().position = position;
@@ -15,7 +15,7 @@ public static partial class StandInScene
     /// <summary>A still blast of that owner on the Explosion layer; duration 0 keeps it.</summary>
     public static Explosion Explosion(Vec2 position, Fix radius, int owner, Fix duration)
     {
-        var go = Body("Explosion", "Explosion", position, radius);
+        var go = LayerCircle("Explosion", "Explosion", position, radius);
         go.GetComponent<DPhysicsCircle>().gravityScale = Fix.Zero;
         var ex = go.AddComponent<Explosion>();
         ex.PlayerOwnerId = owner;
@@ -26,7 +26,7 @@ public static partial class StandInScene
     /// <summary>A thrown grenade (Projectile layer, a body and a sprite).</summary>
     public static GameObject Grenade(Vec2 position)
     {
-        var go = Body("Grenade", "Projectile", position, (Fix)0.4);
+        var go = LayerCircle("Grenade", "Projectile", position, (Fix)0.4);
         go.AddComponent<BoplBody>();
         go.AddComponent<SpriteRenderer>();
         go.AddComponent<Grenade>();
@@ -36,7 +36,7 @@ public static partial class StandInScene
     /// <summary>A still black hole of that mass (negative: a white hole) on the RigidBodyAffector layer.</summary>
     public static BlackHole BlackHole(Vec2 position, Fix mass)
     {
-        var go = Body("BlackHole", "RigidBodyAffector", position, Fix.One);
+        var go = LayerCircle("BlackHole", "RigidBodyAffector", position, Fix.One);
         var c = go.GetComponent<DPhysicsCircle>();
         c.inverseMass = Fix.Zero;
         c.gravityScale = Fix.Zero;
