@@ -247,7 +247,8 @@ public partial class DetPhysics
         foreach (var o in new[] { origin + side, origin - side })
         {
             var r = RaycastToClosest(o, direction, maxDist, layerMask);
-            if (r && (!best || r.nearDist < best.nearDist)) best = r;
+            // A side ray that starts inside a shape (next to a surface the ray leaves) does not hit it.
+            if (r && r.nearDist > Fix.Zero && (!best || r.nearDist < best.nearDist)) best = r;
         }
         return best;
     }
