@@ -115,15 +115,16 @@ public class RayBeamTests
         Assert.Equal(ability != "Blink", gun.activeSelf);
     }
 
-    // Transpiled counts (players 4, items their own, bodies 3) times the boost, and the postfix's extra round.
+    // Transpiled counts (players 4, items their own 2, bodies 3) times the x1.5 boost, then the postfix's extra
+    // round for players and bodies; a target at x 1 is hit before the bounce (plain 4).
     [Theory]
-    [InlineData("Player", 1, 4, 12)]
-    [InlineData("Player", 1, 1, 4)]
-    [InlineData("Projectile", 1, 4, 3)]
-    [InlineData("RigidBodyAffector", 1, 4, 10)]
-    public void CloneRayAfterABounceMakesMoreClones(string layer, int layers, double x, int clones)
+    [InlineData("Player", 4, 12)]
+    [InlineData("Player", 1, 4)]
+    [InlineData("Projectile", 4, 3)]
+    [InlineData("RigidBodyAffector", 4, 10)]
+    public void CloneRayAfterABounceMakesMoreClones(string layer, double x, int clones)
     {
-        Corridor(layers);
+        Corridor(1);
         var y = x == 1 ? 1 : 2;
         var target = layer == "Player" ? PlayerHandler.SpawnPlayer(2, V(x, y)) : Thing(layer, V(x, y));
         if (layer == "Projectile") target.AddComponent<Item>();
@@ -142,5 +143,109 @@ public class RayBeamTests
         Assert.False(target.activeSelf); // 1 s for a player, x1.5
         StandInScene.Tick(10);
         Assert.True(target.activeSelf);
+    }
+
+    // --- beams ---
+
+    static DetPhysics.BeamBody Body(int i) => DetPhysics.Get().beamBodies[i];
+
+    static object Private(object o, string field) =>
+        o.GetType().GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(o);
+
+    /// <summary>The duel's second player takes up a beam aimed along dir, the ability button held.</summary>
+    static Beam Beamer(GameObject player, Vec2 dir)
+    {
+        StandInScene.RayAbilities(); // the duplicator holds the boulder that bridges are made of
+        var beam = player.AddComponent<Beam>();
+        beam.direction = Vec2.NormalizedSafe(dir);
+        beam.Fire(new PlayerInfo { playerId = 2 });
+        Button(true);
+        return beam;
+    }
+
+    static void Button(bool down) => PlayerHandler.Get().GetPlayer(2).StandInInputs.firstAbilityButton_IS_DOWN = down;
+
+    static Boulder[] Bridges() => Object.FindObjectsOfType<Boulder>()
+        .Where(b => b.GetComponent<StickyRoundedRectangle>().platformType == PlatformType.ice).ToArray();
+
+    [Fact]
+    public void FreezingAFiringBeamLeavesAnIceBridgeAlongIt()
+    {
+        var (shooter, ray, target) = Duel();
+        StandInScene.Platform(V(3, 6.75), V(2, 0.5));
+        var beam = Beamer(target, V(0, 1));
+        StandInScene.Tick(40);
+        var seg = Body(0);
+        StandInScene.Fire(ray, shooter, V(1, 0));
+        Assert.True(FreezeManager.IsFrozen(target));
+        var bridge = Assert.Single(Bridges());
+        var mid = seg.position + seg.direction * (seg.distance / (Fix)2);
+        Assert.True(bridge.gameObject.activeInHierarchy);
+        Assert.True((double)Vec2.Magnitude(bridge.GetComponent<FixTransform>().position - mid) < 0.05);
+    }
+
+    /// <summary>A wall right of the duel, its face at x 7.25, iced layers times by the Freeze Ray over the target's head.</summary>
+    static void IcedWall(GameObject shooter, IGun ray, int layers)
+    {
+        StandInScene.Platform(V(8, 3), V(0.5, 4));
+        for (int i = 0; i < layers; i++) StandInScene.Fire(ray, shooter, V(1, 0.5));
+    }
+
+    [Theory]
+    [InlineData(0, 0)]
+    [InlineData(1, 1.5)]
+    [InlineData(2, 1.8)]
+    public void BeamReflectsOffIceWithTheLayersBoost(int layers, double scale)
+    {
+        var (shooter, ray, target) = Duel();
+        IcedWall(shooter, ray, layers);
+        Beamer(target, V(1, 1));
+        StandInScene.Tick(40);
+        var reflected = (bool[])Private(DetPhysics.Get(), "beamIsReflected");
+        Assert.Equal(layers > 0, reflected[0]);
+        if (layers == 0) return;
+        Assert.Equal(7.25, (double)(Body(0).position + Body(0).direction * Body(0).distance).x, 2);
+        Assert.Equal(-Body(0).id, Body(1).id);
+        Assert.Equal(-0.7071, (double)Body(1).direction.x, 3);
+        Assert.Equal(0.7071, (double)Body(1).direction.y, 3);
+        Assert.Equal(scale, (double)Body(1).scale, 3);
+    }
+
+    [Fact]
+    public void BridgesOnEveryLegStandUntilTheIceEnds()
+    {
+        var (shooter, ray, target) = Duel();
+        IcedWall(shooter, ray, 1);
+        Beamer(target, V(1, 1));
+        StandInScene.Tick(40);
+        StandInScene.Fire(ray, shooter, V(1, 0));
+        Assert.Equal(2, Bridges().Length);
+        StandInScene.Tick(170); // BeamFrozenTime 3 s
+        Assert.Equal(2, Bridges().Length);
+        StandInScene.Tick(15);
+        Assert.False(FreezeManager.IsFrozen(target));
+        Assert.Empty(Bridges());
+    }
+
+    [Fact]
+    public void AChargingBeamThawsIntoAnOverchargedBeam()
+    {
+        var (shooter, ray, target) = Duel();
+        var beam = Beamer(target, V(0, 1));
+        StandInScene.Tick(10);
+        StandInScene.Fire(ray, shooter, V(1, 0));
+        Button(false); // the player lets go
+        StandInScene.Tick(140); // BeamMeltTime 2.5 s
+        Assert.Equal(BeamState.CreatingBeam, Private(beam, "state"));
+        StandInScene.Tick(20);
+        Assert.False(FreezeManager.IsFrozen(target));
+        Assert.Equal(BeamState.ContinuousBeam, Private(beam, "state"));
+        var early = (double)Body(0).scale;
+        StandInScene.Tick(40);
+        Assert.Equal(BeamState.ContinuousBeam, Private(beam, "state"));
+        Assert.InRange((double)Body(0).scale, early + 0.5, 2.5); // 1 -> 2.5 over 1.5 s
+        Button(true); // the overcharge ends it even if held
+        StandInScene.Tick(45);
+        Assert.Equal(BeamState.ShrinkingBeam, Private(beam, "state"));
     }
 }
