@@ -28,6 +28,7 @@ public partial class FixTransform
         var go = (GameObject)Object.Instantiate(prefab.gameObject);
         var ft = go.GetComponent<FixTransform>();
         if (ft != null) ft.position = position;
+        go.SetActive(true); // the stand-in's prefabs are kept inactive; their clones are live
         return go.GetComponent<T>();
     }
 }

@@ -163,12 +163,12 @@ public partial class RocketEngine
     }
 }
 
-// Steers a body (usually a missile) towards its target point.
+// Steers a body (usually a missile) towards its target point at its speed.
 public partial class SparkShot
 {
     private BoplBody sparkBody;
     public Vec2 target;
-    public Fix turnRate = (Fix)4L;
+    public Fix turnRate = (Fix)4L, speed = (Fix)15L;
 
     public void SetBody(BoplBody body) { sparkBody = body; }
 
@@ -179,10 +179,8 @@ public partial class SparkShot
         FixTransform ft = sparkBody.GetComponent<FixTransform>();
         IPhysicsCollider col = sparkBody.GetComponent<IPhysicsCollider>();
         if (ft == null || col == null) return;
-        Vec2 want = Vec2.NormalizedSafe(target - ft.position);
-        Vec2 now = Vec2.NormalizedSafe(col.velocity);
-        Vec2 dir = Vec2.NormalizedSafe(now + (want - now) * Fix.Min(Fix.One, turnRate * simDeltaTime));
-        col.velocity = dir * Vec2.Magnitude(col.velocity);
+        Vec2 want = Vec2.NormalizedSafe(target - ft.position) * speed;
+        col.velocity = col.velocity + (want - col.velocity) * Fix.Min(Fix.One, turnRate * simDeltaTime);
     }
 }
 
