@@ -139,7 +139,8 @@ public partial class RopeBody
     }
 }
 
-// One end of a rope, hooked to a platform or to a loose body (parentObject) that the rope pulls.
+// One end of a rope, hooked to a platform or to a loose body (parentObject) that the rope pulls; hooking a body
+// gives that end its air time and mass.
 public partial class RopeAttachment
 {
     public bool topAttachment;
@@ -155,7 +156,10 @@ public partial class RopeAttachment
     {
         parentObject = parent;
         isPlatformAttachment = false;
-        if (ropeBody != null) ropeBody.hasBeenDettached = false;
+        if (ropeBody == null) return;
+        ropeBody.hasBeenDettached = false;
+        ropeBody.SetTimeInAir(Fix.One, topAttachment);
+        ropeBody.SetMass01(nonPlatformMass, topAttachment, parent.Scale);
     }
 
     public void AttachToPlatform(FixTransform platform)
@@ -169,22 +173,22 @@ public partial class RopeAttachment
     {
         if (ropeBody == null || ropeBody.hasBeenDettached || parentObject == null || parentObject.IsDestroyed) return;
         if (isPlatformAttachment) return;
-        ropeBody.SetTimeInAir(Fix.One, topAttachment);
-        ropeBody.SetMass01(nonPlatformMass, topAttachment, parentObject.Scale);
         IPhysicsCollider col = parentObject.GetComponent<IPhysicsCollider>();
         if (col != null) col.velocity = col.velocity + ropeBody.GetForce(topAttachment) * simDeltaTime;
     }
 }
 
-// The flying hook of a rope: it holds on to what it touches.
+// The flying hook of a rope: it holds on to the first thing it touches.
 public partial class RopeHook
 {
     public RopeAttachment attachment;
+    bool holding;
 
     public void OnCollide(CollisionInformation collision)
     {
         FixTransform other = collision.colliderPP.fixTrans;
-        if (attachment == null || other == null) return;
+        if (attachment == null || other == null || holding) return;
+        holding = true;
         if (other.gameObject.layer == LayerMask.NameToLayer("wall")) attachment.AttachToPlatform(other);
         else attachment.AttachToNonPlatform(other);
     }

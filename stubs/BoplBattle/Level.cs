@@ -17,7 +17,7 @@ public partial class RevivePositionIndicator : IPlayerIdHolder
     // Stand-in: the flag the kill path puts down (FixTransform, DPhysicsCircle, BoplBody, this).
     public static RevivePositionIndicator Spawn(int playerId, Vec2 position)
     {
-        var go = new GameObject("RevivePositionIndicator");
+        var go = new GameObject("RevivePositionIndicator") { layer = LayerMask.NameToLayer("Projectile") };
         go.AddComponent<FixTransform>().position = position;
         go.AddComponent<DPhysicsCircle>().radius = (Fix)0.5;
         go.AddComponent<BoplBody>();
