@@ -159,9 +159,9 @@ public class ComboTests
         Tick();
         Assert.True(Vel(p).x < (Fix)4);
         Tick((int)(FreezeTuning.SnowCloudTime * (Fix)60) + 2);
-        Player(3, V(0.5, 3), V(4, 0));
+        var q = Player(3, V(0.5, 3), V(4, 0));
         Tick();
-        Assert.Equal((Fix)4, Vel(PlayerHandler.Get().GetPlayer(3).Slime.gameObject).x);
+        Assert.Equal((Fix)4, Vel(q).x);
         smoke.Ignite();
         Assert.True(smoke.isIgnited);
     }
@@ -185,14 +185,16 @@ public class ComboTests
     {
         Level();
         var lit = StandInScene.Smoke(V(0, 3), (Fix)2);
-        var blasted = StandInScene.Smoke(V(0, 8), (Fix)2);
+        var heated = StandInScene.Smoke(V(0, 8), (Fix)2);
         Shoot(V(0, 3));
         Shoot(V(0, 8));
         lit.Ignite();
-        Blast(V(0, 8));
-        Tick();
-        Assert.False(lit.isIgnited || blasted.isIgnited);
-        Assert.False(SnowClouds.IsSnow(lit) || SnowClouds.IsSnow(blasted));
+        var engine = new GameObject("RocketEngine");
+        engine.AddComponent<FixTransform>().position = V(1, 8);
+        engine.AddComponent<RocketEngine>();
+        Tick(2);
+        Assert.False(lit.isIgnited || heated.isIgnited);
+        Assert.False(SnowClouds.IsSnow(lit) || SnowClouds.IsSnow(heated));
         lit.Ignite();
         Assert.True(lit.isIgnited);
     }
