@@ -72,6 +72,7 @@ public class ComboTests
         var stand = At<StickyRoundedRectangle>(V(0, 2), "wall").Single();
         Assert.Same(stand, lander.GetComponent<PlayerPhysics>().getAttachedGround());
         Assert.True(lander.activeInHierarchy);
+        me.GetComponent<FixTransform>().position = V(5, 2); // from the right: the players stand on the left
         Shoot(V(0, 2));
         Assert.Equal(2, Icicles.LayersOf(spike.gameObject));
     }
