@@ -8,16 +8,6 @@ public static partial class StandInScene
 {
     static Explosion explosionPrefab;
 
-    /// <summary>A plain round body (no gravity) on a layer.</summary>
-    public static GameObject Rock(Vec2 at, string layer = "Projectile")
-    {
-        var go = new GameObject("Rock") { layer = LayerMask.NameToLayer(layer) };
-        go.AddComponent<FixTransform>().position = at;
-        go.AddComponent<DPhysicsCircle>().gravityScale = Fix.Zero;
-        go.AddComponent<BoplBody>();
-        return go;
-    }
-
     /// <summary>A missile flying along its up direction, its flame on, exploding into the explosion prefab.</summary>
     public static Missile FlyingMissile(Vec2 at, Fix speed)
     {

@@ -83,4 +83,5 @@ public enum BeamState { CreatingBeam, ContinuousBeam, ShrinkingBeam }
 public enum Language { EN, DE, ES, FR, IT, JP, KO, PL, PTBR, RU, TR, ZHCN }
 public enum LevelType { grass, snow, space }
 public enum Shape { Circle, Box, Rounded }
+// The mod imports this namespace but uses none of its types; one type makes it exist.
 namespace Multiplayer { public partial class MultiplayerPlaceholder { } }
