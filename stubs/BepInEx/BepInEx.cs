@@ -16,6 +16,7 @@ namespace BepInEx.Logging
 {
     public partial class ManualLogSource { }
 }
+// IceTesla imports this namespace but uses none of its types; one type makes it exist.
 namespace BepInEx.Configuration
 {
     public partial class ConfigFile { }
