@@ -112,6 +112,25 @@ public class ComboTests
         Assert.Single(At<SpikeAttack>(V(0, 5), "Explosion"));
     }
 
+    // Macho on an icicle picks up from the ground the spike is stuck in, at the spike's place, then walks on as before.
+    [Fact]
+    public void MachoOnAnIcicleGrabsItsPlatform()
+    {
+        Level();
+        var spike = Icicle();
+        spike.LocalPlatformPosition = (Fix)3;
+        var lander = Player(2, V(-0.5, 3.5), Vec2.zero);
+        var macho = StandInScene.Macho(lander);
+        Tick(40);
+        var phys = lander.GetComponent<PlayerPhysics>();
+        var own = phys.LocalPlatformPos;
+        macho.OnEnterAbility();
+        Tick();
+        Assert.Same(floor, macho.pickedUpFrom);
+        Assert.Equal((Fix)3, macho.pickedUpAt);
+        Assert.Equal(own, phys.LocalPlatformPos);
+    }
+
     [Fact]
     public void FrozenTeslaBoltIsHarmlessItsBridgeFollowsAndAirbornePlayersTouchingItSlow()
     {

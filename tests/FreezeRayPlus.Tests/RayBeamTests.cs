@@ -65,6 +65,20 @@ public class RayBeamTests
         Assert.Equal(1.0, Scale(gun), 3);
     }
 
+    // Blink shot straight down at the iced floor: the shooter, hidden from its own ray, is blinked by the bounce.
+    [Fact]
+    public void ABouncedRayPassingTheShooterTurnsToThem()
+    {
+        Corridor(1);
+        var gun = StandInScene.RayUser("Blink", V(0, 2));
+        var go = ((Component)gun).gameObject;
+        go.AddComponent<PlayerBody>(); // the player turned gun keeps its body
+        go.AddComponent<PlayerPhysics>();
+        bool fired = false;
+        gun.Shoot(V(0, 1.2), V(0, -1), ref fired, 1, false);
+        Assert.False(go.activeSelf);
+    }
+
     static int Copies(string name) => Object.FindObjectsOfType<FixTransform>().Count(t => t.name.StartsWith(name)) - 1;
 
     static GameObject Thing(string layer, Vec2 at)
