@@ -24,7 +24,7 @@ namespace BepInEx
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Fatal, Error, Warning, Message, Info, Debug }
+    public enum LogLevel { Error, Warning, Info, Debug }
 
     public partial class ManualLogSource
     {
@@ -40,10 +40,8 @@ namespace BepInEx.Logging
             lock (LinesStandIn) LinesStandIn.Add((level, SourceName, text));
             System.Console.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + text);
         }
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }

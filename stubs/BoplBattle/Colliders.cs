@@ -89,7 +89,6 @@ public abstract class DPhysicsCollider : MonoBehaviour, IPhysicsCollider
     /// <summary>Stand-in: the body's gravity scale (set before or after init).</summary>
     public Fix gravityScale { get => Body.gravityScale; set { Body.gravityScale = value; startBody.gravityScale = value; } }
     public virtual Fix Scale { get => FixTrans.Scale; set => FixTrans.Scale = value; }
-    public void AddForce(Vec2 force) => Body.force = Body.force + force;
 
     internal abstract Geo Geo { get; }
     internal Geo MakeGeo(Vec2 ext, Fix r) => new Geo { center = position, axis = FixTrans.right, ext = ext * Scale, radius = r * Scale };

@@ -80,7 +80,6 @@ namespace BoplFixedMath
         public static Fix SqrMagnitude(Vec2 a) => Dot(a, a);
         public static Fix Magnitude(Vec2 a) => Fix.Sqrt(Dot(a, a));
         public static Fix Distance(Vec2 a, Vec2 b) => Magnitude(a - b);
-        public static Vec2 Normalized(Vec2 a) { var m = Magnitude(a); return new Vec2(a.x / m, a.y / m); }
         public static Vec2 NormalizedSafe(Vec2 a) { var m = Magnitude(a); return m == Fix.Zero ? zero : new Vec2(a.x / m, a.y / m); }
         /// <summary>Angle of the vector in radians.</summary>
         public static Fix NormalizedVectorAngle(Vec2 a) => Fix.Atan2(a.y, a.x);

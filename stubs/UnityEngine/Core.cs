@@ -290,7 +290,6 @@ namespace UnityEngine
     public partial class MonoBehaviour
     {
         public void Invoke(string methodName, float time) => PlayerLoopStandIn.Schedule(Time.time + time, () => { if (this) Call(methodName); }, this);
-        public void CancelInvoke() => PlayerLoopStandIn.Cancel(this);
     }
 
     public partial class ScriptableObject
@@ -353,7 +352,6 @@ namespace UnityEngine
 
         internal static void Report(Exception e) { Exceptions.Add(e); Debug.LogException(e); }
         internal static void Schedule(float due, Action act, object owner = null) => timers.Add((due, act, owner));
-        internal static void Cancel(object owner) => timers.RemoveAll(t => t.owner == owner);
 
         /// <summary>Advances Time by dt, runs due Invoke/Destroy timers, Start (once), Update, LateUpdate of live active enabled behaviours.</summary>
         public static void Step(float dt)
@@ -379,17 +377,14 @@ namespace UnityEngine.SceneManagement
 
     public static partial class SceneManager
     {
-        static Scene active = new Scene { name = "", buildIndex = 0 };
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static Scene GetActiveScene() => active;
 
-        /// <summary>Stand-in only: makes a scene of that name active and raises sceneLoaded, as a level load does.</summary>
+        /// <summary>Stand-in only: loads a scene of that name (the old one's objects go) and raises sceneLoaded.</summary>
         public static Scene LoadSceneStandIn(string sceneName, int buildIndex = 0, LoadSceneMode mode = LoadSceneMode.Single)
         {
             var s = new Scene { name = sceneName, buildIndex = buildIndex };
             if (mode == LoadSceneMode.Single)
             {
-                active = s;
                 // The old scene's objects go, but those kept by DontDestroyOnLoad.
                 foreach (var go in Object.live.OfType<GameObject>().Where(g => g.transform.parent == null && !Object.kept.Contains(g)).ToList())
                     Object.DestroyImmediate(go);

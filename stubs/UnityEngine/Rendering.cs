@@ -69,7 +69,6 @@ namespace UnityEngine
         bool lifeOn, speedOn, trailsOn;
         MinMaxGradient lifeColor, speedColor, trailColor;
         public bool isPlaying { get; private set; } = true;
-        public bool isEmitting => isPlaying;
 
         public MainModule main => new MainModule { ps = this };
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule { ps = this };

@@ -19,8 +19,6 @@ namespace UnityEngine
 
         public Transform parent { get => parent0; set => SetParent(value, true); }
         public Transform root => parent0 == null ? this : parent0.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public int GetSiblingIndex() => parent0 == null ? 0 : parent0.children.IndexOf(this);
         public void SetSiblingIndex(int index)
         {
@@ -52,7 +50,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => localPos; set => localPos = value; }
         public Quaternion localRotation { get => localRot; set => localRot = value; }
         public Vector3 localScale { get => localScl; set => localScl = value; }
-        public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRot = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -95,7 +92,6 @@ namespace UnityEngine
 
     public sealed partial class RectTransform
     {
-        public enum Axis { Horizontal, Vertical }
         Vector2 aMin = new Vector2(0.5f, 0.5f), aMax = new Vector2(0.5f, 0.5f), piv = new Vector2(0.5f, 0.5f), size = new Vector2(100f, 100f);
 
         internal override void CopyLocal(Transform src)
@@ -133,13 +129,6 @@ namespace UnityEngine
                 var s = Vector2.Scale(ParentRect.size, aMax - aMin) + size;
                 return new Rect(-piv.x * s.x, -piv.y * s.y, s.x, s.y);
             }
-        }
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            int i = (int)axis;
-            var d = this.size; var ps = ParentRect.size;
-            d[i] = size - ps[i] * (aMax[i] - aMin[i]);
-            this.size = d;
         }
     }
 }
