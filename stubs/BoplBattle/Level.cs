@@ -93,6 +93,8 @@ public partial class TeleportIndicator
                 var body = travellers[i].GetComponent<PlayerBody>();
                 if (body != null) body.position = body.prevPosition = destinations[i];
                 else travellers[i].GetComponent<FixTransform>().position = destinations[i];
+                var phys = travellers[i].GetComponent<PlayerPhysics>();
+                if (phys != null) phys.UnGround(false, false); // arrives off its old ground
             }
             Destroy(gameObject);
         }

@@ -70,6 +70,9 @@ public static partial class StandInScene
         var ps = Prefab(name).AddComponent<ParticleSystem>();
         var main = ps.main;
         main.startColor = new ParticleSystem.MinMaxGradient(color);
+        var mat = new Material(Shader.Find("Particles/Standard Unlit"));
+        mat.SetColor("_Color", color);
+        ps.GetComponent<ParticleSystemRenderer>().sharedMaterial = mat;
         return ps;
     }
 

@@ -34,7 +34,7 @@ public static partial class StandInScene
     {
         var nodes = new SimpleSparkNode[2];
         for (int i = 0; i < 2; i++)
-            nodes[i] = Thing<DPhysicsCircle>(new GameObject("SparkNode"), "Default", i == 0 ? a : b, Fix.Zero, new Vec2((Fix)0.3, Fix.Zero))
+            nodes[i] = Thing<DPhysicsCircle>(new GameObject("SparkNode"), "RigidBodyAffector", i == 0 ? a : b, Fix.Zero, new Vec2((Fix)0.3, Fix.Zero))
                 .AddComponent<SimpleSparkNode>();
         var line = Thing<DPhysicsBox>(new GameObject("Lightning"), "Explosion", (a + b) * (Fix)0.5,
             Vec2.NormalizedVectorAngle(Vec2.NormalizedSafe(b - a)), new Vec2(Vec2.Distance(a, b) * (Fix)0.5, (Fix)0.15));

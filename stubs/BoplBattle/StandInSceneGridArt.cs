@@ -39,7 +39,7 @@ public static partial class StandInScene
         go.AddComponent<FixTransform>().position = position;
         go.AddComponent<DPhysicsCircle>().radius = (Fix)0.5;
         go.AddComponent<BoplBody>();
-        go.AddComponent<SpriteRenderer>().sprite = Sprite.Create(new Texture2D(32, 32), new Rect(0, 0, 32, 32), new Vector2(16, 16), 32f);
+        go.AddComponent<SpriteRenderer>().sprite = Sprite.Create(new Texture2D(32, 32), new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f), 32f);
         return go;
     }
 }

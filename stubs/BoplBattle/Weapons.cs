@@ -19,6 +19,14 @@ public partial class Beam
 
     static readonly FieldInfo inputsField = typeof(Player).GetField("Inputs", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
 
+    // The game's beam always has its loading sound.
+    void Awake()
+    {
+        loadingSound = gameObject.AddComponent<InterruptableAudio>();
+        loadingSound.source = gameObject.AddComponent<AudioSource>();
+        loadingSound.source.clip = AudioClip.Create("BeamLoading", 44100, 1, 44100, false);
+    }
+
     // Stand-in entry for a start: the player begins using the beam.
     public void Fire(PlayerInfo info)
     {
@@ -26,6 +34,8 @@ public partial class Beam
         state = BeamState.CreatingBeam;
         onFirstFrame = true;
         timeSinceBeamStart = Fix.Zero;
+        AudioManager audio = AudioManager.Get();
+        if (audio != null) audio.Play(loadingSound);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -184,6 +184,7 @@ namespace UnityEngine
         {
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.go = this; comps.Add(c);
+            if (c is ParticleSystem && GetComponent<ParticleSystemRenderer>() == null) AddComponent(typeof(ParticleSystemRenderer)); // as Unity requires
             if (c is Behaviour b && activeInHierarchy) b.Activate();
             return c;
         }

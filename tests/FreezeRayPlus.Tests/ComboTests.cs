@@ -154,7 +154,7 @@ public class ComboTests
     {
         Level();
         var (_, bolt) = StandInScene.Tesla(V(-2, 3), V(2, 3));
-        Shoot(V(0, 3));
+        Shoot(V(-2, 3.25)); // the ray meets a node and passes over its bolt
         if (heat) Blast(V(0, 3));
         else
         {
@@ -263,6 +263,9 @@ public class ComboTests
         Tick(100);
         Assert.True(Pos(guest).x < (Fix)(-3) && Pos(me).x > (Fix)3);
         Assert.True(FreezeManager.IsFrozen(guest) && FreezeManager.IsFrozen(me));
+        Tick(300); // they stay where they arrived once the ice ends
+        Assert.False(FreezeManager.IsFrozen(guest) || FreezeManager.IsFrozen(me));
+        Assert.True(Pos(guest).x < (Fix)(-3) && Pos(me).x > (Fix)3);
     }
 
     [Fact]

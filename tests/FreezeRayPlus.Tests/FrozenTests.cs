@@ -72,6 +72,8 @@ public class FrozenTests
         Assert.True(FreezeManager.IsFrozen(rock));
         Assert.Equal(held, At(rock));
         Assert.NotEqual(colour, sprite.color);
+        var block = Object.FindObjectOfType<IceBlock>().transform.position; // drawn at the rock
+        Assert.True(Vector2.Distance(block, rock.transform.position) < 0.1f);
         StandInScene.Tick(15);
         Assert.False(FreezeManager.IsFrozen(rock));
         Assert.Equal(colour, sprite.color);

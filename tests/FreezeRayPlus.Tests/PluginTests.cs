@@ -13,6 +13,8 @@ public class PluginTests
     static NamedSpriteList List(bool demo) =>
         Resources.FindObjectsOfTypeAll<NamedSpriteList>().First(l => l.name.Contains("demo") == demo);
 
+    static Color Tint(ParticleSystem p) => p.GetComponent<ParticleSystemRenderer>().sharedMaterial.GetColor("_Color");
+
     static NamedSprite[] Rays(NamedSpriteList list) => list.sprites.Where(s => s.name == "Freeze Ray").ToArray();
 
     [Fact]
@@ -147,8 +149,10 @@ public class PluginTests
         var drawn = Object.FindObjectsOfType<ParticleSystem>();
         Assert.NotEmpty(drawn);
         Assert.All(drawn, p => Assert.True(p.main.startColor.color.b > p.main.startColor.color.r));
+        Assert.All(drawn, p => Assert.True(Tint(p).b > Tint(p).r));
         var grow = List(false).sprites.First(s => s.name == "Grow").associatedGameObject.GetComponent<ShootScaleChange>();
         Assert.Equal(new Color(1f, 0.5f, 0.1f), grow.RaycastParticlePrefab.main.startColor.color);
+        Assert.Equal(new Color(1f, 0.5f, 0.1f), Tint(grow.RaycastParticlePrefab));
         Assert.Equal(new Color(1f, 0.8f, 0.2f), grow.rayHitParticle.main.startColor.color);
 
         // Straight down into the water: a slippery floe at the water line.

@@ -245,9 +245,13 @@ public class RayBeamTests
     public void AChargingBeamThawsIntoAnOverchargedBeam()
     {
         var (shooter, ray, target) = Duel();
+        StandInScene.Audio(1f, 1f);
         var beam = Beamer(target, V(0, 1));
         StandInScene.Tick(10);
+        var loading = ((InterruptableAudio)Private(beam, "loadingSound")).source;
+        Assert.True(loading.isPlaying);
         StandInScene.Fire(ray, shooter, V(1, 0));
+        Assert.False(loading.isPlaying);
         Button(false); // the player lets go
         StandInScene.Tick(140); // BeamMeltTime 2.5 s
         Assert.Equal(BeamState.CreatingBeam, Private(beam, "state"));
