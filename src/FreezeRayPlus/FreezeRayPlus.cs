@@ -683,7 +683,7 @@ namespace MiraVia.Abilities.FreezeRay
                 case EndEffect.Melted:
                     IceVisuals.SteamPuff(center, Mathf.Max(0.6f, final.x * 0.5f),
                                          sortingLayerId, sortingOrder + 2);
-                    float bottomY = transform.position.y - final.y * body.localScale.y * 0.45f;
+                    float bottomY = transform.position.y - size.y * body.localScale.y * 0.45f;
                     for (int i = 0; i < 10; i++)
                         IceVisuals.WaterDrop(new Vector3(center.x + VisualRandom.Range(-0.45f, 0.45f) * final.x,
                                                          bottomY + VisualRandom.Range(0f, SkinAlpha) * final.y,

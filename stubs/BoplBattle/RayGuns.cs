@@ -22,13 +22,13 @@ public partial class ShootScaleChange : IGun
     public void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, int playerId, bool alreadyHitWater)
     {
         RaycastInformation hit = RayGun.Cast(firepointFIX, directionFIX, maxDistance, alreadyHitWater ? collisionMaskNoWater : collisionMask, Fix.Zero);
-        spawnRayCastEffect((Vector2)firepointFIX, (Vector2)directionFIX, (float)(hit ? hit.nearDist : maxDistance), hit, alreadyHitWater);
+        spawnRayCastEffect(firepointFIX, directionFIX, hit ? hit.nearDist : maxDistance, hit, alreadyHitWater);
         hasFired = true;
         if (hit) ApplyScaleChange(hit, playerId);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void spawnRayCastEffect(Vector2 start, Vector2 dir, float dist, bool didHit, bool reflected)
+    public void spawnRayCastEffect(Vec2 start, Vec2 dir, Fix dist, bool didHit, bool reflected)
     {
         if (rayParticle != null) rayParticle.Play();
     }
@@ -84,7 +84,7 @@ public partial class ShootDuplicator : IGun
     public void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, int playerId, bool alreadyHitWater)
     {
         RaycastInformation hit = RayGun.Cast(firepointFIX, directionFIX, maxDistance, alreadyHitWater ? collisionMaskNoWater : collisionMask, tripleRaycastRadius, alreadyHitWater ? null : gameObject);
-        spawnRayCastEffect((Vector2)firepointFIX, (Vector2)directionFIX, (float)(hit ? hit.nearDist : maxDistance), hit, alreadyHitWater);
+        spawnRayCastEffect(firepointFIX, directionFIX, hit ? hit.nearDist : maxDistance, hit, alreadyHitWater);
         hasFired = true;
         if (!hit || hit.pp.fixTrans == null) return;
         GameObject obj = hit.pp.fixTrans.gameObject;
@@ -92,7 +92,7 @@ public partial class ShootDuplicator : IGun
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void spawnRayCastEffect(Vector2 start, Vector2 dir, float dist, bool didHit, bool reflected)
+    public void spawnRayCastEffect(Vec2 start, Vec2 dir, Fix dist, bool didHit, bool reflected)
     {
         if (rayParticle != null) rayParticle.Play();
     }
@@ -147,13 +147,13 @@ public partial class ShootQuantum : IGun
     public void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, int playerId, bool alreadyHitWater)
     {
         RaycastInformation hit = RayGun.Cast(firepointFIX, directionFIX, maxDistance, collisionMask, Fix.Zero, alreadyHitWater ? null : gameObject);
-        spawnRayCastEffect((Vector2)firepointFIX, (Vector2)directionFIX, (float)(hit ? hit.nearDist : maxDistance), hit, (Vector2)(-directionFIX), alreadyHitWater);
+        spawnRayCastEffect(firepointFIX, directionFIX, hit ? hit.nearDist : maxDistance, hit, -directionFIX, alreadyHitWater);
         hasFired = true;
         if (hit) BlinkObject(hit);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void spawnRayCastEffect(Vector2 start, Vector2 dir, float dist, bool didHit, Vector2 normal, bool reflected) { }
+    public void spawnRayCastEffect(Vec2 start, Vec2 dir, Fix dist, bool didHit, Vec2 normal, bool reflected) { }
 
     // The hit object leaves the world for a while (players minPlayerDuration, the rest WallDuration).
     [MethodImpl(MethodImplOptions.NoInlining)]

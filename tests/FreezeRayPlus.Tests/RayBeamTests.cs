@@ -1,6 +1,7 @@
 using System.Linq;
 using BoplFixedMath;
 using MiraVia.Abilities.FreezeRay;
+using MiraVia.Abilities.FreezeRay.Combos;
 using UnityEngine;
 using Xunit;
 using static Game;
@@ -24,6 +25,9 @@ public class RayBeamTests
         StandInScene.Fire(ray, shooter, V(1, 0));
         var third = PlayerHandler.SpawnPlayer(3, V(-2, 2.5));
         Shoot("Grow", V(-0.8, 0.8), V(1, 0.25));
+        var glow = Object.FindObjectOfType<RayGlowLine>().transform.position; // the boosted segment, ice to third
+        Assert.InRange(glow.x, -2f, 3f);
+        Assert.InRange(glow.y, 0.5f, 2.5f);
         StandInScene.Tick();
         Assert.True(FreezeManager.IsFrozen(target));
         Assert.Equal(1.0, Scale(target), 3);

@@ -453,7 +453,8 @@ namespace MiraVia.Abilities.FreezeRay
                 if (!frozenTime) grace.Remaining -= dt;
                 if (grace.Remaining > Fix.Zero) continue;
                 foreach (PlayerCollision col in grace.Collisions)
-                    if (col != null && !col.IsDestroyed) col.SetInvulnerable(false, 2097152u);
+                    if (col != null && !col.IsDestroyed && !graces.Exists(g => g != grace && g.Collisions.Contains(col)))
+                        col.SetInvulnerable(false, 2097152u);
                 graces.RemoveAt(i);
             }
 

@@ -614,10 +614,10 @@ namespace MiraVia.Abilities.FreezeRay.Combos
     [HarmonyPatch(typeof(ShootScaleChange), nameof(ShootScaleChange.spawnRayCastEffect))]
     static class Patch_ShootScaleChange_Glow
     {
-        static void Postfix(ShootScaleChange __instance, Vector2 start, Vector2 dir, float dist)
+        static void Postfix(ShootScaleChange __instance, Vec2 start, Vec2 dir, Fix dist)
         {
             if (RayBounce.Boost > Fix.One)
-                RayFx.Glow(start, dir, dist, RayBounce.ColorOf(__instance), (float)RayBounce.Boost);
+                RayFx.Glow((Vector2)start, (Vector2)dir, (float)dist, RayBounce.ColorOf(__instance), (float)RayBounce.Boost);
         }
     }
 }

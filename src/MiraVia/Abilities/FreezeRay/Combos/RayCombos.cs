@@ -18,20 +18,20 @@ namespace MiraVia.Abilities.FreezeRay.Combos
     [HarmonyPatch(typeof(ShootDuplicator), "spawnRayCastEffect")]
     internal static class Patch_ShootDuplicator_Glow
     {
-        private static void Postfix(ShootDuplicator __instance, Vector2 start, Vector2 dir, float dist)
+        private static void Postfix(ShootDuplicator __instance, Vec2 start, Vec2 dir, Fix dist)
         {
             if (RayBounce.Boost > Fix.One)
-                RayFx.Glow(start, dir, dist, RayBounce.ColorOf(__instance), (float)RayBounce.Boost);
+                RayFx.Glow((Vector2)start, (Vector2)dir, (float)dist, RayBounce.ColorOf(__instance), (float)RayBounce.Boost);
         }
     }
 
     [HarmonyPatch(typeof(ShootQuantum), "spawnRayCastEffect")]
     internal static class Patch_ShootQuantum_Glow
     {
-        private static void Postfix(ShootQuantum __instance, Vector2 start, Vector2 dir, float dist)
+        private static void Postfix(ShootQuantum __instance, Vec2 start, Vec2 dir, Fix dist)
         {
             if (RayBounce.Boost > Fix.One)
-                RayFx.Glow(start, dir, dist, RayBounce.ColorOf(__instance), (float)RayBounce.Boost);
+                RayFx.Glow((Vector2)start, (Vector2)dir, (float)dist, RayBounce.ColorOf(__instance), (float)RayBounce.Boost);
         }
     }
 

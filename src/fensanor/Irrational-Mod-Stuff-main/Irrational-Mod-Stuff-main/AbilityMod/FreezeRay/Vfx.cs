@@ -28,7 +28,7 @@ namespace MiraVia.Abilities.FreezeRay
             Debris shard = Debris.Spawn(IceArt.Shard, pos, scale, Color.white, layer, order);
             // Rotate so the shard's tall +y (tip) axis points along angleDeg.
             shard.transform.rotation = Quaternion.Euler(0f, 0f, angleDeg - 90f);
-            shard.transform.localScale = new Vector3(scale * 1.5f, scale, 1f); // taller than wide
+            shard.transform.localScale = new Vector3(scale, scale * 1.5f, 1f); // taller than wide
             shard.PopIn = 0.12f;
             shard.MaxLife = life;
             shard.FadeStart = 0.6f;
