@@ -27,10 +27,10 @@ namespace MiraVia.Core
 
             foreach (NamedSprite sprite in ikonlar.sprites)
             {
-                GameObject cevre = sprite.associatedGameObject;
-                if (cevre == null) continue;
-                ShootDuplicator bolunucu = cevre.GetComponent<ShootDuplicator>();
-                if (bolunucu != null && bolunucu.boulderPrefab != null) boulder = bolunucu.boulderPrefab;
+                GameObject abilityObject = sprite.associatedGameObject;
+                if (abilityObject == null) continue;
+                ShootDuplicator duplicator = abilityObject.GetComponent<ShootDuplicator>();
+                if (duplicator != null && duplicator.boulderPrefab != null) boulder = duplicator.boulderPrefab;
             }
         }
     }

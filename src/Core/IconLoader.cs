@@ -16,13 +16,13 @@ namespace MiraVia.Core
         public static Sprite LoadOrPlaceholder(string fileName, Color placeholderColor, Sprite reference)
         {
             int width = 128, height = 128;
-            float pixels = 100f;
+            float pixelsPerUnit = 100f;
             Vector2 pivot = new Vector2(0.5f, 0.5f);
             if (reference != null)
             {
                 width = Mathf.Max(1, (int)reference.rect.width);
                 height = Mathf.Max(1, (int)reference.rect.height);
-                pixels = reference.pixelsPerUnit;
+                pixelsPerUnit = reference.pixelsPerUnit;
                 // The in-game icon can have an offset pivot; otherwise our emblem would be placed off-center.
                 pivot = new Vector2(reference.pivot.x / reference.rect.width, reference.pivot.y / reference.rect.height);
             }
@@ -35,7 +35,7 @@ namespace MiraVia.Core
                 {
                     texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
                     if (!texture.LoadImage(File.ReadAllBytes(path))) texture = null;
-                    else pixels *= texture.width / (float)width; // render custom icon at original size
+                    else pixelsPerUnit *= texture.width / (float)width; // render custom icon at original size
                 }
                 catch (System.Exception e)
                 {
@@ -49,7 +49,7 @@ namespace MiraVia.Core
             texture.wrapMode = TextureWrapMode.Clamp;
             texture.hideFlags = HideFlags.DontUnloadUnusedAsset;
 
-            Sprite sprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), pivot, pixels);
+            Sprite sprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), pivot, pixelsPerUnit);
             sprite.name = Path.GetFileNameWithoutExtension(fileName ?? "icon");
             sprite.hideFlags = HideFlags.DontUnloadUnusedAsset;
             return sprite;

@@ -90,18 +90,18 @@ namespace MiraVia.Core
         {
             if (!IsAlive(col) || col.IsComposite()) return;
             var physics = DetPhysics.Get();
-            int i = col.GetPhysicsParent().instanceId;
+            int instanceId = col.GetPhysicsParent().instanceId;
 
             switch (col.shape)
             {
                 case Shape.Circle:
-                    physics.circles.physicsBodies[physics.circles.ColliderIndex(i)].force = Vec2.zero;
+                    physics.circles.physicsBodies[physics.circles.ColliderIndex(instanceId)].force = Vec2.zero;
                     return;
                 case Shape.Box:
-                    physics.boxes.physicsBodies[physics.boxes.ColliderIndex(i)].force = Vec2.zero;
+                    physics.boxes.physicsBodies[physics.boxes.ColliderIndex(instanceId)].force = Vec2.zero;
                     return;
                 case Shape.Rounded:
-                    physics.roundedRects.physicsBodies[physics.roundedRects.ColliderIndex(i)].force = Vec2.zero;
+                    physics.roundedRects.physicsBodies[physics.roundedRects.ColliderIndex(instanceId)].force = Vec2.zero;
                     return;
             }
         }

@@ -119,18 +119,18 @@ namespace MiraVia.UI
                 ApplyScale(i);
             }
 
-            float gridY = VisualCenter(entries[0]).y;
-            float visT = gridY - (visibleRows - 1) * entrySize;
-            float visB = gridY + entrySize * 0.64f;
-            float gridB = visT - entrySize * 0.55f;
+            float firstRowY = VisualCenter(entries[0]).y;
+            float lastRowY = firstRowY - (visibleRows - 1) * entrySize;
+            float viewTop = firstRowY + entrySize * 0.64f;
+            float viewBottom = lastRowY - entrySize * 0.55f;
             var mask = viewport.gameObject.AddComponent<RectMask2D>();
-            mask.padding = new Vector4(-400f, gridB - r.yMin, -400f, r.yMax - visB);
+            mask.padding = new Vector4(-400f, viewBottom - r.yMin, -400f, r.yMax - viewTop);
             mask.softness = new Vector2Int(0, Mathf.RoundToInt(entrySize * 0.08f));
 
             if (rows > visibleRows)
                 BuildScrollbar(area,
                     VisualCenter(entries[Mathf.Min(columns, entries.Length) - 1]).x + entrySize * 0.75f,
-                    visB, gridB);
+                    viewTop, viewBottom);
         }
 
         static RectTransform NewRect(string name, RectTransform parent)
@@ -251,8 +251,8 @@ namespace MiraVia.UI
                 ApplyScale(i);
             }
 
-            var target2 = entries[sel].rectTrans.anchoredPosition;
-            circlePos = snap ? target2 : Vector2.Lerp(circlePos, target2, Approach(CircleSharpness, dt));
+            var circleTarget = entries[sel].rectTrans.anchoredPosition;
+            circlePos = snap ? circleTarget : Vector2.Lerp(circlePos, circleTarget, Approach(CircleSharpness, dt));
             owner.selectionCircle.anchoredPosition = circlePos;
 
             UpdateScrollbar();

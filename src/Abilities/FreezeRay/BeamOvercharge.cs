@@ -110,8 +110,8 @@ namespace MiraVia.Abilities.FreezeRay
 
         private static Fix ScaleFactor(Charge c)
         {
-            Fix now = Fix.Clamp01(c.Time / FreezeTuning.OverchargeTime);
-            return Fix.Lerp(FreezeTuning.OverchargeStartScale, FreezeTuning.OverchargeEndScale, now);
+            Fix progress = Fix.Clamp01(c.Time / FreezeTuning.OverchargeTime);
+            return Fix.Lerp(FreezeTuning.OverchargeStartScale, FreezeTuning.OverchargeEndScale, progress);
         }
 
         private static Charge Find(Beam beam)

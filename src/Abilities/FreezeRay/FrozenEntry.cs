@@ -85,8 +85,8 @@ namespace MiraVia.Abilities.FreezeRay
 			get
 			{
 				if (Duration <= Fix.Zero) return 0;
-				var worn = Remaining / Duration;
-				return worn > (Fix)0.6 ? 0 : worn > (Fix)0.35 ? 1 : worn > (Fix)0.15 ? 2 : 3;
+				var left = Remaining / Duration;
+				return left > (Fix)0.6 ? 0 : left > (Fix)0.35 ? 1 : left > (Fix)0.15 ? 2 : 3;
 			}
 		}
 

@@ -331,9 +331,9 @@ internal static class IceArt
                 {
                     c = Color.Lerp(FacetDark, FacetLight, SlabShade(y, FrostSize) * 0.8f + 0.1f);
                     c.a = fillAlpha;
-                    int am = (x - FrostCorner - (y - FrostCorner)) % 96; if (am < 0) am += 96;
-                    if (am < 8) c = Color.Lerp(c, Color.white, 0.55f * Mathf.Clamp01(Mathf.Min(am + 1, 8 - am) / 1.5f));
-                    else if (am >= 36 && am < 40) c = Color.Lerp(c, Color.white, 0.35f * Mathf.Clamp01(Mathf.Min(am - 36 + 1, 40 - am) / 1.5f));
+                    int stripe = (x - FrostCorner - (y - FrostCorner)) % 96; if (stripe < 0) stripe += 96;
+                    if (stripe < 8) c = Color.Lerp(c, Color.white, 0.55f * Mathf.Clamp01(Mathf.Min(stripe + 1, 8 - stripe) / 1.5f));
+                    else if (stripe >= 36 && stripe < 40) c = Color.Lerp(c, Color.white, 0.35f * Mathf.Clamp01(Mathf.Min(stripe - 36 + 1, 40 - stripe) / 1.5f));
                     if (y < FrostCorner * 0.3f) c = Color.Lerp(c, SideFace, 0.55f);
                 }
                 c.a *= Mathf.Clamp01(0.5f - d);
@@ -378,15 +378,15 @@ internal static class IceArt
 
     private static readonly int[] CrackLinesByStage = { 0, 2, 4, 8 };
 
-    private static Texture2D CubeTexture(int S, int stage)
+    private static Texture2D CubeTexture(int size, int stage)
     {
-        float u = S / 128f;     // Koordinatlar 128px tasarima aitti
-        if (!cubeBase.TryGetValue(S, out var basePix))
+        float u = size / 128f;     // Koordinatlar 128px tasarima aitti
+        if (!cubeBase.TryGetValue(size, out var basePix))
         {
-            basePix = new Color[S * S];
+            basePix = new Color[size * size];
             Vector2 start = new Vector2(6, 6) * u, end = new Vector2(104, 104) * u;
-            DrawCrystalBlock(basePix, S, S, start, end, depth: 18f * u, edge: 2.2f * u, scale: u);
-            cubeBase[S] = basePix;
+            DrawCrystalBlock(basePix, size, size, start, end, depth: 18f * u, edge: 2.2f * u, scale: u);
+            cubeBase[size] = basePix;
         }
         var pix = (Color[])basePix.Clone();
         int cracks = CrackLinesByStage[stage];
@@ -395,9 +395,9 @@ internal static class IceArt
             {
                 var l = CrackLines[ci];
                 for (int i = 0; i + 1 < l.Length; i++)
-                    Stroke(pix, S, S, l[i] * u, l[i + 1] * u, (pass == 0 ? 3.6f : 1.4f) * u, pass == 0 ? new Color(0.30f, 0.60f, 0.95f, 0.85f) : Color.white);
+                    Stroke(pix, size, size, l[i] * u, l[i + 1] * u, (pass == 0 ? 3.6f : 1.4f) * u, pass == 0 ? new Color(0.30f, 0.60f, 0.95f, 0.85f) : Color.white);
             }
-        return NewTexture(S, S, pix);
+        return NewTexture(size, size, pix);
     }
 
     private static Texture2D SmallCubeTexture()
@@ -505,10 +505,10 @@ internal static class IceArt
         {
             var c = pix[i];
             if (c.a <= 0f) continue;
-            float w = (c.r + c.g + c.b) / 3f;
+            float brightness = (c.r + c.g + c.b) / 3f;
             var tint = bright
-                ? Color.Lerp(new Color(0.8f, 0.92f, 1f), Color.white, w)
-                : Color.Lerp(new Color(0.04f, 0.06f, 0.16f), new Color(0.35f, 0.5f, 0.85f), (w - 0.5f) * 2f);
+                ? Color.Lerp(new Color(0.8f, 0.92f, 1f), Color.white, brightness)
+                : Color.Lerp(new Color(0.04f, 0.06f, 0.16f), new Color(0.35f, 0.5f, 0.85f), (brightness - 0.5f) * 2f);
             pix[i] = new Color(tint.r, tint.g, tint.b, Mathf.Clamp01(c.a * 1.25f));
         }
         Star(pix, 192, 192, new Vector2(22, 44) * s, 18f);
@@ -775,12 +775,12 @@ internal static class IceArt
     /// <summary>Crystal block: faceted front face + slanted top/side faces + mouth ring.</summary>
     private static void DrawCrystalBlock(Color[] px, int w, int h, Vector2 frontMin, Vector2 frontMax, float depth, float edge, float scale)
     {
-        var front = new[]
+        var top = new[]
         {
             new Vector2(frontMin.x, frontMax.y), frontMax,
             new Vector2(frontMax.x + depth, frontMax.y + depth), new Vector2(frontMin.x + depth, frontMax.y + depth),
         };
-        var bottom = new[]
+        var side = new[]
         {
             new Vector2(frontMax.x, frontMin.y), new Vector2(frontMax.x + depth, frontMin.y + depth),
             new Vector2(frontMax.x + depth, frontMax.y + depth), frontMax,
@@ -793,15 +793,15 @@ internal static class IceArt
         };
         var size = frontMax - frontMin;
         var center = frontMin + new Vector2(size.x * 0.42f, size.y * 0.6f);
-        var hex = new[]
+        var rim = new[]
         {
             frontMin, new Vector2(frontMin.x + size.x * 0.55f, frontMin.y), new Vector2(frontMax.x, frontMin.y),
             new Vector2(frontMax.x, frontMin.y + size.y * 0.45f), frontMax, new Vector2(frontMin.x + size.x * 0.4f, frontMax.y),
             new Vector2(frontMin.x, frontMax.y), new Vector2(frontMin.x, frontMin.y + size.y * 0.52f),
         };
-        var outerMid = new Vector2[hex.Length];
-        for (int i = 0; i < hex.Length; i++) outerMid[i] = (hex[i] + hex[(i + 1) % hex.Length]) * 0.5f;
-        var frontMid = (front[0] + front[2]) * 0.5f;
+        var outerMid = new Vector2[rim.Length];
+        for (int i = 0; i < rim.Length; i++) outerMid[i] = (rim[i] + rim[(i + 1) % rim.Length]) * 0.5f;
+        var topMid = (top[0] + top[2]) * 0.5f;
         var mouth = new Vector2[8];
         for (int i = 0; i < 8; i++)
         {
@@ -826,8 +826,8 @@ internal static class IceArt
                 }
                 Color c;
                 if (de < edge) c = Outline;
-                else if (InPolygon(pt, front)) c = (pt - frontMid).x + (pt - frontMid).y * 0.3f < 0 ? TopFace : Color.Lerp(TopFace, FacetDark, 0.25f);
-                else if (InPolygon(pt, bottom)) c = pt.y - frontMin.y - depth * 0.5f > pt.x - frontMax.x + size.y * 0.5f ? SideFace : Color.Lerp(SideFace, FacetDark, 0.4f);
+                else if (InPolygon(pt, top)) c = (pt - topMid).x + (pt - topMid).y * 0.3f < 0 ? TopFace : Color.Lerp(TopFace, FacetDark, 0.25f);
+                else if (InPolygon(pt, side)) c = pt.y - frontMin.y - depth * 0.5f > pt.x - frontMax.x + size.y * 0.5f ? SideFace : Color.Lerp(SideFace, FacetDark, 0.4f);
                 else
                 {
                     int best = 0; float bestDot = float.MinValue;
@@ -838,17 +838,17 @@ internal static class IceArt
                         if (d > bestDot) { bestDot = d; best = i; }
                     }
                     c = FacetColor(outerMid[best] - center, 0.85f);
-                    var brick = outerMid[best] - center;
-                    float cross = brick.x * dir.y - brick.y * dir.x;
+                    var facing = outerMid[best] - center;
+                    float cross = facing.x * dir.y - facing.y * dir.x;
                     c = Color.Lerp(c, cross > 0 ? FacetLight : FacetDark, 0.18f);
                     if (InPolygon(pt, mouth)) c = new Color(0.95f, 1f, 1f, 0.5f);
                 }
                 px[y * w + x] = c;
             }
-        for (int i = 0; i < hex.Length; i++)
+        for (int i = 0; i < rim.Length; i++)
         {
             var m = mouth[i % 8];
-            Stroke(px, w, h, m, hex[i], Mathf.Max(1f, 1.1f * scale), FacetLine);
+            Stroke(px, w, h, m, rim[i], Mathf.Max(1f, 1.1f * scale), FacetLine);
             Stroke(px, w, h, m, outerMid[i], Mathf.Max(1f, 0.8f * scale), new Color(1f, 1f, 1f, 0.15f));
         }
         for (int i = 0; i < 8; i++) Stroke(px, w, h, mouth[i], mouth[(i + 1) % 8], Mathf.Max(1f, 1.2f * scale), new Color(1f, 1f, 1f, 0.6f));
@@ -859,10 +859,10 @@ internal static class IceArt
             var dir = (a - center).normalized;
             Stroke(px, w, h, a + dir * 3 * scale, a + dir * 11 * scale, Mathf.Max(1f, 1.6f * scale), core[i]);
         }
-        Stroke(px, w, h, front[0], front[2], Mathf.Max(1f, 1.1f * scale), FacetLine);
-        Stroke(px, w, h, bottom[0], bottom[2], Mathf.Max(1f, 1.1f * scale), new Color(1, 1, 1, 0.3f));
+        Stroke(px, w, h, top[0], top[2], Mathf.Max(1f, 1.1f * scale), FacetLine);
+        Stroke(px, w, h, side[0], side[2], Mathf.Max(1f, 1.1f * scale), new Color(1, 1, 1, 0.3f));
         Stroke(px, w, h, new Vector2(frontMin.x + edge, frontMax.y), frontMax, Mathf.Max(1.5f, 2.2f * scale), Shine);
-        Stroke(px, w, h, front[3], front[2], Mathf.Max(1f, 1.4f * scale), new Color(1, 1, 1, 0.85f));
+        Stroke(px, w, h, top[3], top[2], Mathf.Max(1f, 1.4f * scale), new Color(1, 1, 1, 0.85f));
         Stroke(px, w, h, new Vector2(frontMax.x, frontMin.y + edge), frontMax, Mathf.Max(1.5f, 1.8f * scale), new Color(0.75f, 0.94f, 1, 0.95f));
         Stroke(px, w, h, new Vector2(frontMin.x, frontMin.y + edge), new Vector2(frontMin.x, frontMax.y), Mathf.Max(1f, 1.4f * scale), new Color(1, 1, 1, 0.7f));
         Stroke(px, w, h, frontMin + new Vector2(size.x * 0.12f, size.y * 0.5f), frontMin + new Vector2(size.x * 0.45f, size.y * 0.86f), Mathf.Max(1.5f, 4.5f * scale), new Color(1, 1, 1, 0.55f));

@@ -181,8 +181,8 @@ namespace MiraVia.Abilities.FreezeRay
                 }
             }
 
-            int bottom = Mathf.Clamp(Mathf.RoundToInt(size.x / 1.1f), 2, 8);
-            for (int i = 0; i < bottom; i++)
+            int topCubes = Mathf.Clamp(Mathf.RoundToInt(size.x / 1.1f), 2, 8);
+            for (int i = 0; i < topCubes; i++)
             {
                 float fx = VisualRandom.Range(-0.38f, 0.3f);
                 AddDeco(IceArt.SmallCube,

@@ -30,12 +30,12 @@ internal static class RocketEngineFreeze
 
         // Only engines close to where the ray actually hit.
         bool any = false;
-        var reach = FreezeTuning.EngineExtinguishRadius * FreezeTuning.EngineExtinguishRadius;
+        var reachSq = FreezeTuning.EngineExtinguishRadius * FreezeTuning.EngineExtinguishRadius;
         var engines = target.GetComponentsInChildren<RocketEngine>();
         for (int i = 0; i < engines.Length; i++)
         {
             var fix = engines[i].GetComponent<FixTransform>();
-            if (fix == null || Vec2.SqrMagnitude(fix.position - hitPos) > reach) continue;
+            if (fix == null || Vec2.SqrMagnitude(fix.position - hitPos) > reachSq) continue;
             any |= Extinguish(engines[i]);
         }
         return any;

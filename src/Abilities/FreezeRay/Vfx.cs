@@ -48,12 +48,12 @@ namespace MiraVia.Abilities.FreezeRay
             float scale = Mathf.Clamp(minor * 0.32f, 0.35f, 1.1f);
             for (int i = 0; i < spikes; i++)
             {
-                float jitter = (i + VisualRandom.Range(-0.3f, 0.3f)) / spikes * 360f;
-                Vector2 d = new Vector2(Mathf.Cos(jitter * Mathf.Deg2Rad), Mathf.Sin(jitter * Mathf.Deg2Rad));
+                float angle = (i + VisualRandom.Range(-0.3f, 0.3f)) / spikes * 360f;
+                Vector2 d = new Vector2(Mathf.Cos(angle * Mathf.Deg2Rad), Mathf.Sin(angle * Mathf.Deg2Rad));
                 float tx = Mathf.Abs(d.x) > 0.0001f ? (size.x * 0.5f) / Mathf.Abs(d.x) : float.MaxValue;
                 float ty = Mathf.Abs(d.y) > 0.0001f ? (size.y * 0.5f) / Mathf.Abs(d.y) : float.MaxValue;
                 Vector2 startOff = (Vector2)(q * (Vector3)(d * Mathf.Min(tx, ty) * 0.85f));
-                Debris s = CrystalSpike(center + (Vector3)startOff, jitter + angleDeg,
+                Debris s = CrystalSpike(center + (Vector3)startOff, angle + angleDeg,
                     scale * VisualRandom.Range(0.7f, 1.25f),
                     layer, order, VisualRandom.Range(0.4f, 0.6f));
                 s.Velocity = (Vector2)(q * (Vector3)d) * VisualRandom.Range(0.5f, 1.5f);

@@ -89,9 +89,9 @@ internal static class BeamBounce
         if (byId.Count == 0) return;
 
         var all = __instance.beamBodies;
-        var total = countRef(__instance);
-        int end = Mathf.Min(total + reflectedBeamsThisFrame, all.Length);
-        for (int i = total; i < end; i++)
+        var beamsThisFrame = countRef(__instance);
+        int end = Mathf.Min(beamsThisFrame + reflectedBeamsThisFrame, all.Length);
+        for (int i = beamsThisFrame; i < end; i++)
         {
             if (!byId.TryGetValue(-all[i].id, out var bounce)) continue;
             all[i].direction = bounce.Dir;
@@ -107,7 +107,7 @@ internal static class BeamBounce
         // A beam bounces every frame it stays on the ice, so the effect is throttled.
         if (Time.unscaledTime - lastFx < 0.12f) return;
         lastFx = Time.unscaledTime;
-        var beam = new Color(1f, 0.55f, 0.2f);
-        RayFx.OnBeamContact((Vector2)bounce.Point, (Vector2)bounce.Normal, (Vector2)bounce.Dir, beam, (float)bounce.Boost, bounce.Entry);
+        var beamColor = new Color(1f, 0.55f, 0.2f);
+        RayFx.OnBeamContact((Vector2)bounce.Point, (Vector2)bounce.Normal, (Vector2)bounce.Dir, beamColor, (float)bounce.Boost, bounce.Entry);
     }
 }

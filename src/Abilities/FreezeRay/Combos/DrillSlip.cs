@@ -97,29 +97,29 @@ internal static class Patch_Drill_IceDigVisual
         int order = anchor != null ? anchor.sortingOrder + 2 : 100;
 
         int level = IcePlatforms.SlipLevel(platform);
-        float heat = Mathf.Clamp01(level / 3f);     // 0 Frost … 1 BlackIce
+        float thickness = Mathf.Clamp01(level / 3f);     // 0 Frost … 1 BlackIce
 
         float dt = Time.deltaTime;
 
         // Small, tight shake so it reads as a machine working.
-        drillT.position += (Vector3)(VisualRandom.InsideUnitCircle() * (0.04f + 0.06f * heat) * scale);
+        drillT.position += (Vector3)(VisualRandom.InsideUnitCircle() * (0.04f + 0.06f * thickness) * scale);
 
         // Grinding sound, throttled.
         st.GrindTimer -= dt;
         if (st.GrindTimer <= 0f)
         {
             st.GrindTimer = 0.16f;
-            IceSounds.Play(IceSounds.Kind.Grind, 0.7f + 0.5f * heat);
+            IceSounds.Play(IceSounds.Kind.Grind, 0.7f + 0.5f * thickness);
         }
 
         // Crack under the bit — a thin bright line that fades quickly.
         st.CrackTimer -= dt;
         if (st.CrackTimer <= 0f)
         {
-            st.CrackTimer = Mathf.Lerp(0.16f, 0.07f, heat);
+            st.CrackTimer = Mathf.Lerp(0.16f, 0.07f, thickness);
             float a = VisualRandom.Range(0f, 360f);
             var d = new Vector2(Mathf.Cos(a * Mathf.Deg2Rad), Mathf.Sin(a * Mathf.Deg2Rad));
-            float len = VisualRandom.Range(0.35f, 0.8f) * scale * (1f + heat * 0.6f);
+            float len = VisualRandom.Range(0.35f, 0.8f) * scale * (1f + thickness * 0.6f);
 
             var line = Debris.Spawn(IceArt.Line, tip + (Vector3)(d * len * 0.5f), 1f,
                 new Color(1f, 1f, 1f, 0.9f), layer, order - 1);
@@ -129,7 +129,7 @@ internal static class Patch_Drill_IceDigVisual
             line.FadeStart = 0.3f;
             line.HangTime = 10f;   // on the ice — must not float off or tumble
 
-            if (VisualRandom.Range(0f, 1f) < 0.4f + 0.4f * heat)
+            if (VisualRandom.Range(0f, 1f) < 0.4f + 0.4f * thickness)
                 IceVisuals.Twinkle(tip + (Vector3)(d * len), VisualRandom.Range(0.25f, 0.4f), layer, order + 1);
         }
 
@@ -137,20 +137,20 @@ internal static class Patch_Drill_IceDigVisual
         st.ChipTimer -= dt;
         if (st.ChipTimer <= 0f)
         {
-            st.ChipTimer = Mathf.Lerp(0.06f, 0.025f, heat);
+            st.ChipTimer = Mathf.Lerp(0.06f, 0.025f, thickness);
             bool shard = VisualRandom.Range(0f, 1f) < 0.2f;
             Vector2 v = (Vector2)drillT.up * VisualRandom.Range(3f, 6f) +
                         (Vector2)drillT.right * VisualRandom.Range(-2.5f, 2.5f);
-            var sp = Debris.Spawn(shard ? IceArt.RandomChunk() : IceArt.Pixel,
+            var chip = Debris.Spawn(shard ? IceArt.RandomChunk() : IceArt.Pixel,
                 tip + (Vector3)(VisualRandom.InsideUnitCircle() * 0.25f * scale),
                 shard ? VisualRandom.Range(0.12f, 0.2f) * scale : VisualRandom.Range(0.07f, 0.12f),
                 shard ? Color.white : new Color(0.85f, 0.97f, 1f, 1f), layer, order);
-            if (!shard) sp.transform.rotation = Quaternion.Euler(0f, 0f, 45f);
-            sp.Velocity = v;
-            sp.Gravity = 18f;
-            sp.Spin = VisualRandom.Range(-400f, 400f);
-            sp.MaxLife = VisualRandom.Range(0.2f, 0.32f);
-            sp.FadeStart = 0.4f;
+            if (!shard) chip.transform.rotation = Quaternion.Euler(0f, 0f, 45f);
+            chip.Velocity = v;
+            chip.Gravity = 18f;
+            chip.Spin = VisualRandom.Range(-400f, 400f);
+            chip.MaxLife = VisualRandom.Range(0.2f, 0.32f);
+            chip.FadeStart = 0.4f;
         }
 
         // Lay a dig mark each time the drill has moved far enough; a larger drill leaves

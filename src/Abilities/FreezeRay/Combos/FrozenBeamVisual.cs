@@ -139,10 +139,10 @@ namespace MiraVia.Abilities.FreezeRay.Combos
 
             // ---- 6) ışın boyunca küçük buz parçaları ----
             {
-                int dustCount = Mathf.Clamp(Mathf.RoundToInt(p.Length / 0.8f), 2, 100);
-                for (int i = 0; i < dustCount; i++)
+                int blockCount = Mathf.Clamp(Mathf.RoundToInt(p.Length / 0.8f), 2, 100);
+                for (int i = 0; i < blockCount; i++)
                 {
-                    float f = (i + VisualRandom.Range(0.1f, 0.9f)) / dustCount;
+                    float f = (i + VisualRandom.Range(0.1f, 0.9f)) / blockCount;
                     SpriteRenderer sr = MakeSprite(root, "Block",
                         i % 3 == 2 ? IceArt.RandomChunk() : IceArt.SmallCube, order + 2);
                     sr.transform.localPosition = new Vector3((f - 0.5f) * p.Length,

@@ -80,14 +80,14 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             {
                 if (s.Owner == shooterId) continue;
 
-                Vec2 got = new Vec2();
+                Vec2 intersection = new Vec2();
                 bool hit = PhysTools.LineToLineIntersection(
                     origin, dir, reach,
-                    s.Position, s.Direction, s.Distance, ref got);
+                    s.Position, s.Direction, s.Distance, ref intersection);
 
-                if (!hit || got.x >= dist) continue;
+                if (!hit || intersection.x >= dist) continue;
 
-                dist = got.x;
+                dist = intersection.x;
                 id = s.Id < 0 ? -s.Id : s.Id;
             }
 

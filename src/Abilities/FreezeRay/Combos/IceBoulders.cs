@@ -40,13 +40,13 @@ namespace MiraVia.Abilities.FreezeRay.Combos
                 renderer.enabled = false;
             }
 
-            var sr = boulder.GetComponent<StickyRoundedRectangle>();
+            var platform = boulder.GetComponent<StickyRoundedRectangle>();
 
             // Bloğu bizimki olarak işaretle.
             boulder.gameObject.AddComponent<IceBoulderMark>();
 
-            sr.platformType = type;
-            sr.pickupPlayerFrames = 0;
+            platform.platformType = type;
+            platform.pickupPlayerFrames = 0;
             boulder.GetComponent<BoplBody>().velocity = Vec2.zero;
             boulder.hitbox.ManualInit();
 

@@ -30,7 +30,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
         private int level = 1;
         private float levelAge = 10f;
         private float icicleFrom = 1f;
-        private readonly System.Collections.Generic.List<(Transform t, float ang, float along)> icicles = new System.Collections.Generic.List<(Transform, float, float)>();
+        private readonly System.Collections.Generic.List<(Transform t, float baseScale, float along)> icicles = new System.Collections.Generic.List<(Transform, float, float)>();
         private readonly System.Collections.Generic.List<(Transform t, float size, float delay, float along)> crystals = new System.Collections.Generic.List<(Transform, float, float, float)>();
         private Transform marks;
         private float marksHalfW;
@@ -320,18 +320,18 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             // Now and then the cut makes a crack running out from under it.
             if (VisualRandom.Range(0f, 1f) < 0.35f)
             {
-                float side = VisualRandom.Range(0f, 1f) < 0.5f
+                float crackAngle = VisualRandom.Range(0f, 1f) < 0.5f
                            ? VisualRandom.Range(40f, 140f)
                            : VisualRandom.Range(-140f, -40f);
                 var crack = new GameObject("DigCrack");
                 crack.transform.SetParent(go.transform, worldPositionStays: false);
                 Vector2 dir = new Vector2(
-                    Mathf.Cos(side * Mathf.Deg2Rad),
-                    Mathf.Sin(side * Mathf.Deg2Rad));
+                    Mathf.Cos(crackAngle * Mathf.Deg2Rad),
+                    Mathf.Sin(crackAngle * Mathf.Deg2Rad));
                 float len = VisualRandom.Range(0.6f, 1.2f);
                 crack.transform.localPosition =
                     (Vector3)(dir * (len * 0.5f));
-                crack.transform.localRotation = Quaternion.Euler(0f, 0f, side);
+                crack.transform.localRotation = Quaternion.Euler(0f, 0f, crackAngle);
                 crack.transform.localScale = new Vector3(len, 0.22f, 1f);
                 var cr = crack.AddComponent<SpriteRenderer>();
                 cr.sprite = IceArt.Line;
@@ -549,12 +549,12 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             float t2 = Mathf.Clamp01(levelAge / IcicleGrowSeconds);
             float levelScale = Mathf.Lerp(icicleFrom, IcicleByLevel[Mathf.Clamp(level, 0, 3)], t2);
             float freezeAng = Mathf.Clamp(Mathf.DeltaAngle(transform.eulerAngles.z, 0f), -50f, 50f);
-            int changed = 0;
+            int index = 0;
             foreach (var (t, baseScale, _) in icicles)
             {
                 if (t == null) continue;
                 t.localRotation = Quaternion.Euler(0f, 0f,
-                    freezeAng + (changed++ * 37 % 9 - 4));
+                    freezeAng + (index++ * 37 % 9 - 4));
                 t.localScale = new Vector3(
                     baseScale * 1.5f, baseScale * growT * levelScale, 1f);
                 t.GetComponent<SpriteRenderer>().color = new Color(1f, 1f, 1f, live);

@@ -387,8 +387,8 @@ internal static class Patch_AnimateRotation_IceSlow
         Fix factor = IcePlatforms.MotionFactor(__instance.GetComponent<StickyRoundedRectangle>());
         if (factor < Fix.One)
         {
-            ref Fix left = ref timeRef(__instance);
-            left -= simDeltaTime * GameTime.PlayerTimeScale * (Fix.One - factor);
+            ref Fix runTime = ref timeRef(__instance);
+            runTime -= simDeltaTime * GameTime.PlayerTimeScale * (Fix.One - factor);
         }
     }
 }

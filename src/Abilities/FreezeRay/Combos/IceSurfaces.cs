@@ -148,7 +148,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
         private readonly List<EdgeBit> edgeBits = new List<EdgeBit>();
         private readonly List<SpriteRenderer> cracks = new List<SpriteRenderer>();
         private int crackStage;
-        private float halfW, halfH, twinkleTimer, dripTimer;
+        private float halfW, halfH, twinkleTimer, steamTimer;
         private float lastRadius = -1f;
 
         public static int Layer => SortingLayer.NameToID("Default");
@@ -220,8 +220,8 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             slab.transform.SetPositionAndRotation(
                 new Vector3((float)rt.position.x, (topWorld + bottomWorld) * 0.5f, 0f),
                 rt.rotation);
-            var heat = Color.Lerp(new Color(1.15f, 1.15f, 1.15f, 1f), new Color(1f, 0.85f, 0.72f, 0.85f), Heat);
-            slab.color = heat;
+            var tint = Color.Lerp(new Color(1.15f, 1.15f, 1.15f, 1f), new Color(1f, 0.85f, 0.72f, 0.85f), Heat);
+            slab.color = tint;
             if (shine != null)
             {
                 shine.transform.localPosition = new Vector3(0f, halfH - 0.06f, 0f);
@@ -233,7 +233,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
                 eb.Ren.transform.localPosition = new Vector3(eb.Side * (halfW - 0.1f), halfH * eb.Up, 0f);
                 eb.Ren.transform.localRotation = Quaternion.Euler(0f, 0f, eb.Angle);
                 eb.Ren.transform.localScale = Vector3.one * eb.Scale;
-                eb.Ren.color = heat;
+                eb.Ren.color = tint;
             }
         }
 
@@ -264,10 +264,10 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             }
             if (Heat <= 0.01f) return;
             // While heat melts it, steam wisps rise off its surface (faster the hotter it gets).
-            dripTimer -= Time.deltaTime;
-            if (dripTimer <= 0f)
+            steamTimer -= Time.deltaTime;
+            if (steamTimer <= 0f)
             {
-                dripTimer = Mathf.Lerp(0.2f, 0.05f, Heat);
+                steamTimer = Mathf.Lerp(0.2f, 0.05f, Heat);
                 IceVisuals.SteamWisp(slab.transform.position +
                     new Vector3(VisualRandom.Range(-0.8f, 0.8f) * halfW, halfH, 0f), 1f,
                     slab.sortingLayerID, slab.sortingOrder + 2);

@@ -21,8 +21,8 @@ namespace MiraVia.Abilities.FreezeRay.Combos
 
         public static void FromSpike(SpikeAttack spike)
         {
-            var again = FindSpike(spike);
-            if (again != null) { AddLayer(again); return; }
+            var existing = FindSpike(spike);
+            if (existing != null) { AddLayer(existing); return; }
             var fixTrans = spike.GetComponent<FixTransform>();
             var hitbox = spike.GetHitbox();
             if (fixTrans == null || hitbox == null) return;
@@ -541,13 +541,13 @@ namespace MiraVia.Abilities.FreezeRay.Combos
         {
             __state = default;
             var spike = Icicles.SpikeOf(srr);
-            StickyRoundedRectangle icon = null;
-            if (spike != null && !spike.IsDestroyed) icon = groundRef(spike);
+            StickyRoundedRectangle attachedGround = null;
+            if (spike != null && !spike.IsDestroyed) attachedGround = groundRef(spike);
             var p = physicsRef(__instance);
-            if (icon == null || icon.IsDestroyed || p == null) return;
+            if (attachedGround == null || attachedGround.IsDestroyed || p == null) return;
 
             __state = new Saved { Physics = p, LocalPos = p.LocalPlatformPos };
-            srr = icon;
+            srr = attachedGround;
             // The method uses the stored local offset, so it is set to the spike's own.
             localPosSetter.Invoke(p, new object[] { spike.LocalPlatformPosition });
         }

@@ -28,7 +28,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             return visual;
         }
 
-        /// <summary>Keeps the drawing on the mono's center and orientation.</summary>
+        /// <summary>Keeps the drawing on the icicle's center and orientation.</summary>
         public void Set(Vec2 center, Fix rotation, bool isFalling)
         {
             if (this == null)
@@ -40,8 +40,8 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             transform.rotation = Quaternion.Euler(0f, 0f, (float)(Fix)rotation * Mathf.Rad2Deg + 180f);
             float span = half.x * 2f;
             // Drawn a little wider than the body
-            float len = span * 1.35f * width / 0.25f;
-            transform.localScale = new Vector3(len, half.y * 2f * 1.08f, 1f);
+            float widthScale = span * 1.35f * width / 0.25f;
+            transform.localScale = new Vector3(widthScale, half.y * 2f * 1.08f, 1f);
         }
 
         public void SetHidden(bool value)
@@ -60,7 +60,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             IceVisuals.Twinkle(transform.position, 0.8f, layer, order + 2);
         }
 
-        /// <summary>The mono was fired loose: flung ice everywhere.</summary>
+        /// <summary>The icicle was fired loose: flung ice everywhere.</summary>
         public void Detached()
         {
             detachAge = 0f;
@@ -89,8 +89,8 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             if (detachAge >= 0f)
             {
                 detachAge += Time.deltaTime;
-                float cold = 1f - Mathf.Clamp01(detachAge / 0.25f);
-                ren.color = Color.Lerp(Color.white, new Color(1.3f, 1.3f, 1.3f, 1f), cold);
+                float flash = 1f - Mathf.Clamp01(detachAge / 0.25f);
+                ren.color = Color.Lerp(Color.white, new Color(1.3f, 1.3f, 1.3f, 1f), flash);
             }
             if (!falling)
             {

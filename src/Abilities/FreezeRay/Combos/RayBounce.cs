@@ -133,19 +133,19 @@ namespace MiraVia.Abilities.FreezeRay.Combos
         {
             entry = null;
             if (target == null) return 0;
-            var srrLikely = target.GetComponent<StickyRoundedRectangle>();
-            var owner = srrLikely != null ? IceStands.OwnerOf(srrLikely) : null;
+            var platform = target.GetComponent<StickyRoundedRectangle>();
+            var owner = platform != null ? IceStands.OwnerOf(platform) : null;
 
 
             entry = FreezeManager.FindEntryFor(owner != null ? owner : target);
             if (entry != null) return entry.IceLayers;
 
-            if (srrLikely != null)
+            if (platform != null)
             {
-                int l = Icicles.LayersOf(srrLikely);
-                if (l == 0) l = IceSurfaces.LayersOf(srrLikely);
-                if (l == 0) l = IceTesla.BridgeLayers(srrLikely);
-                if (l == 0) l = IcePlatforms.SlipLevel(srrLikely);
+                int l = Icicles.LayersOf(platform);
+                if (l == 0) l = IceSurfaces.LayersOf(platform);
+                if (l == 0) l = IceTesla.BridgeLayers(platform);
+                if (l == 0) l = IcePlatforms.SlipLevel(platform);
                 if (l > 0) return l;
             }
             int layer = Icicles.LayersOf(target);

@@ -192,13 +192,13 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             IceVisuals.SteamPuff(point + normal * 0.3f + VisualRandom.InsideUnitCircle() * 0.25f, 0.6f, Layer, Order);
             for (int i = 0; i < 2; i++)
             {
-                Vector2 s = (outDir + VisualRandom.InsideUnitCircle() * 0.8f).normalized;
-                Debris d = Debris.Spawn(IceArt.Sparkle, point, VisualRandom.Range(0.2f, 0.35f),
-                                        Color.Lerp(color, Color.white, 0.4f), Layer, Order + 1);
-                d.Velocity = s * VisualRandom.Range(4f, 8f);
-                d.Gravity = 10f;
-                d.MaxLife = 0.3f;
-                d.FadeStart = 0.3f;
+                Vector2 dir = (outDir + VisualRandom.InsideUnitCircle() * 0.8f).normalized;
+                Debris spark = Debris.Spawn(IceArt.Sparkle, point, VisualRandom.Range(0.2f, 0.35f),
+                                            Color.Lerp(color, Color.white, 0.4f), Layer, Order + 1);
+                spark.Velocity = dir * VisualRandom.Range(4f, 8f);
+                spark.Gravity = 10f;
+                spark.MaxLife = 0.3f;
+                spark.FadeStart = 0.3f;
             }
             if (VisualRandom.Range(0f, 1f) < 0.5f)
                 IceVisuals.WaterDrop(point + VisualRandom.InsideUnitCircle() * 0.3f, Layer, Order);

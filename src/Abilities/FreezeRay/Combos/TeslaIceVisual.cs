@@ -119,12 +119,12 @@ internal sealed class TeslaIceVisual : MonoBehaviour
                 continue;
             }
 
-            SpriteRenderer pupil = shell.Node.LitOrbs[0];
-            Bounds b = pupil.bounds;
+            SpriteRenderer orb = shell.Node.LitOrbs[0];
+            Bounds b = orb.bounds;
             float cube = Mathf.Clamp(Mathf.Max(b.size.x, b.size.y) * 0.8f, 0.6f, 2.5f);
             shell.Ren.enabled = true;
             shell.Ren.sprite = IceArt.Cube(cube, stage);
-            Vector3 pos = pupil.transform.position;
+            Vector3 pos = orb.transform.position;
             if (stage >= 3) pos += (Vector3)VisualRandom.InsideUnitCircle() * 0.04f;
             shell.Ren.transform.SetPositionAndRotation(
                 new Vector3(pos.x, pos.y, 0f), Quaternion.identity);
