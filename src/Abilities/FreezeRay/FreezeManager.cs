@@ -30,7 +30,7 @@ namespace MiraVia.Abilities.FreezeRay
         internal static void RegisterObject(FrozenObject obj) => objectsById[obj.InstanceId] = obj;
         internal static void UnregisterObject(FrozenObject obj)
         {
-            if (objectsById.TryGetValue(obj.InstanceId, out FrozenObject existing) && (object)existing == (object)obj)
+            if (objectsById.TryGetValue(obj.InstanceId, out FrozenObject existing) && existing == obj)
                 objectsById.Remove(obj.InstanceId);
         }
         public static FrozenObject FindObjectById(int instanceId)

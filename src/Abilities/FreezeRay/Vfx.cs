@@ -230,7 +230,7 @@ namespace MiraVia.Abilities.FreezeRay
                     0f);
                 Vector3 world = center + t.rotation * local;
                 Vector2 radial = (Vector2)(world - center);
-                Vector2 dir = radial.sqrMagnitude > 0.0001f ? radial.normalized : (Vector2)VisualRandom.InsideUnitCircle().normalized;
+                Vector2 dir = radial.sqrMagnitude > 0.0001f ? radial.normalized : VisualRandom.InsideUnitCircle().normalized;
                 bool big = (i % 3 == 0);
                 bool sharp = (i % 5 == 0);
 
@@ -247,8 +247,7 @@ namespace MiraVia.Abilities.FreezeRay
             }
 
             // Blue-white dust and twinkles over the broken face.
-            Vector2 diam = new Vector2(halfW * 2f, halfH * 2f);
-            IceDust(center, diam, count, layer, order + 1);
+            IceDust(center, new Vector2(halfW * 2f, halfH * 2f), count, layer, order + 1);
             for (int i = 0; i < 6; i++)
             {
                 Twinkle(center + t.rotation * new Vector3(
@@ -461,12 +460,11 @@ namespace MiraVia.Abilities.FreezeRay
                 Vector2 start = new Vector2(
                     VisualRandom.Range(-0.8f, 0.8f) * halfW,
                     halfH * 0.6f);
-                int spines = spinesPerCrack;
-                for (int s = 0; s < spines; s++)
+                for (int s = 0; s < spinesPerCrack; s++)
                 {
                     Vector2 end = start + new Vector2(
                         VisualRandom.Range(-0.5f, 0.5f) * span,
-                        -1.2f * halfH / spines);
+                        -1.2f * halfH / spinesPerCrack);
                     end.x = Mathf.Clamp(end.x, -0.9f * halfW, 0.9f * halfW);
                     into.Add(Segment(parent, start, end, maxThick, layer, order, CrackBlue));
                     into.Add(Segment(parent, start, end, maxThick * 0.4f, layer, order + 1,

@@ -16,7 +16,7 @@ internal static class IceCoffin
     /// <summary>A revive flag finished its animation: if it is frozen, its player waits for the respawn.</summary>
     public static void OnFlagEnd(RevivePositionIndicator flag)
     {
-        if (flag == null || ((MonoUpdatable)flag).IsDestroyed) return;
+        if (flag == null || flag.IsDestroyed) return;
         // Only frozen flags: an ordinary player's own revive must never be remembered.
         FrozenEntry? entry = FreezeManager.FindEntryFor(flag.gameObject);
         if (entry == null) return;

@@ -330,7 +330,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
                     Mathf.Sin(crackAngle * Mathf.Deg2Rad));
                 float len = VisualRandom.Range(0.6f, 1.2f);
                 crack.transform.localPosition =
-                    (Vector3)(dir * (len * 0.5f));
+                    dir * (len * 0.5f);
                 crack.transform.localRotation = Quaternion.Euler(0f, 0f, crackAngle);
                 crack.transform.localScale = new Vector3(len, 0.22f, 1f);
                 var cr = crack.AddComponent<SpriteRenderer>();

@@ -18,7 +18,7 @@ internal static class IceRocks
     /// </summary>
     public static bool IsFrozenGround(StickyRoundedRectangle? ground)
     {
-        if (ground == null || ((MonoUpdatable)ground).IsDestroyed) return false;
+        if (ground == null || ground.IsDestroyed) return false;
         return IcePlatforms.IsTemporarilyIced(ground)
             || IceSurfaces.IsSurface(ground)                     // ice surfaces
             || IceStands.OwnerOf(ground) != null                 // icy slopes

@@ -6,7 +6,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
 {
     internal static class IceStands
     {
-        private static readonly System.Collections.Generic.List<IceStands.Stand> stands = new System.Collections.Generic.List<IceStands.Stand>();
+        private static readonly List<IceStands.Stand> stands = new List<IceStands.Stand>();
 
         private static readonly Fix CubeDepthRatio = (Fix)18L / (Fix)98L;
 

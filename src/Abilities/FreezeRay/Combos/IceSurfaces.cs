@@ -87,8 +87,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             // Sheets that ran out under heat melt; all others shatter.
             if (melted)
             {
-                Transform tf = sheet.Platform.transform;
-                IceVisuals.FloeMelt(tf.position, SurfaceVisual.Layer, 7);
+                IceVisuals.FloeMelt(sheet.Platform.transform.position, SurfaceVisual.Layer, 7);
                 IceSounds.Play(IceSounds.Kind.Melt);
             }
             else
@@ -156,7 +155,6 @@ namespace MiraVia.Abilities.FreezeRay.Combos
         private void Awake()
         {
             platform = GetComponent<StickyRoundedRectangle>();
-            var coll = GetComponent<SpriteRenderer>();
             var go = new GameObject("MitarelMod_IceSurface");
             slab = go.AddComponent<SpriteRenderer>();
             slab.drawMode = SpriteDrawMode.Tiled;
@@ -212,13 +210,13 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             halfW = (float)extents.x + radius;
 
             Transform rt = transform;
-            float topWorld = (float)rt.position.y + (float)extents.y + radius;
-            float bottomWorld = Mathf.Min((float)rt.position.y - (float)extents.y - radius,
+            float topWorld = rt.position.y + (float)extents.y + radius;
+            float bottomWorld = Mathf.Min(rt.position.y - (float)extents.y - radius,
                 (float)SceneBounds.WaterHeight - 0.25f);
             halfH = (topWorld - bottomWorld) * 0.5f;
             slab.size = new Vector2(2 * halfW, 2 * halfH);
             slab.transform.SetPositionAndRotation(
-                new Vector3((float)rt.position.x, (topWorld + bottomWorld) * 0.5f, 0f),
+                new Vector3(rt.position.x, (topWorld + bottomWorld) * 0.5f, 0f),
                 rt.rotation);
             var tint = Color.Lerp(new Color(1.15f, 1.15f, 1.15f, 1f), new Color(1f, 0.85f, 0.72f, 0.85f), Heat);
             slab.color = tint;

@@ -142,8 +142,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
 
         public static SpikeAttack SpikeOf(StickyRoundedRectangle stand)
         {
-            var ice = Find(stand);
-            return ice?.Spike;
+            return Find(stand)?.Spike;
         }
 
         private static Icicle Find(StickyRoundedRectangle platform)
@@ -257,7 +256,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             var radius = Fix.Max((Fix)0.35f, ice.Half.x * (Fix)0.8f);
             var center = Tip(ice) - tipDir * radius * (Fix)0.5f;
             var hits = buffer;
-            var count = DetPhysics.Get().CircleCastAll(center, radius, (LayerMask)playerMask, ref hits);
+            var count = DetPhysics.Get().CircleCastAll(center, radius, playerMask, ref hits);
             for (int i = 0; i < count; i++)
             {
                 var fixTrans = hits[i].fixTrans;
@@ -402,7 +401,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
         private static bool HitsSolid(Vec2 point, Fix radius, Icicle ice, bool ignoreHome)
         {
             var hits = buffer;
-            var count = DetPhysics.Get().CircleCastAll(point, radius, (LayerMask)solidMask, ref hits);
+            var count = DetPhysics.Get().CircleCastAll(point, radius, solidMask, ref hits);
             for (int i = 0; i < count; i++)
             {
                 var fixTrans = hits[i].fixTrans;
@@ -422,7 +421,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
         private static bool HitsPlayer(Icicle ice)
         {
             var hits = buffer;
-            var count = DetPhysics.Get().CircleCastAll(Tip(ice), Fix.Max(ice.Half.x, (Fix)0.35f), (LayerMask)playerMask, ref hits);
+            var count = DetPhysics.Get().CircleCastAll(Tip(ice), Fix.Max(ice.Half.x, (Fix)0.35f), playerMask, ref hits);
             for (int i = 0; i < count; i++)
             {
                 var fixTrans = hits[i].fixTrans;
@@ -438,7 +437,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             DebugLastImpact = ice.Center;
             // Kills unfrozen players around the icicle's middle.
             var hits = buffer;
-            var count = DetPhysics.Get().CircleCastAll(ice.Center, FreezeTuning.IcicleBreakRadius, (LayerMask)playerMask, ref hits);
+            var count = DetPhysics.Get().CircleCastAll(ice.Center, FreezeTuning.IcicleBreakRadius, playerMask, ref hits);
             for (int i = 0; i < count; i++)
             {
                 var fixTrans = hits[i].fixTrans;

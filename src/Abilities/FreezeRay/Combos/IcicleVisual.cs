@@ -37,7 +37,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             }
             falling = isFalling;
             transform.position = new Vector3((float)center.x, (float)center.y, 0f);
-            transform.rotation = Quaternion.Euler(0f, 0f, (float)(Fix)rotation * Mathf.Rad2Deg + 180f);
+            transform.rotation = Quaternion.Euler(0f, 0f, (float)rotation * Mathf.Rad2Deg + 180f);
             float span = half.x * 2f;
             // Drawn a little wider than the body
             float widthScale = span * 1.35f * width / 0.25f;

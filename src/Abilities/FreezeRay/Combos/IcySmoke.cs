@@ -37,8 +37,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
                 return;
             }
             tinted = true;
-            SpriteRenderer[] ren = GetComponentsInChildren<SpriteRenderer>(true);
-            foreach (SpriteRenderer r in ren)
+            foreach (SpriteRenderer r in GetComponentsInChildren<SpriteRenderer>(true))
             {
                 if (!IceGlaze.IsGlaze(r))
                 {

@@ -201,10 +201,9 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             if (!alreadyHitWater && origin.y <= SceneBounds.WaterHeight)
                 return Exit(false, "suyun alti");
 
-            var detPhysics = DetPhysics.Get();
             dir = Vec2.NormalizedSafe(dir);
 
-            var hit = detPhysics.PointCheckAllRoundedRects(origin);
+            var hit = DetPhysics.Get().PointCheckAllRoundedRects(origin);
             if (hit)
             {
                 if (hit.pp.fixTrans == null || hit.pp.fixTrans.IsDestroyed ||

@@ -148,7 +148,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             // Two translucent ghost cubes flying out abreast of the bounce.
             Vector2 side = new Vector2(-normal.y, normal.x);
             float s = entry != null ? Mathf.Clamp((float)entry.CubeSide, 0.8f, 3f) : 1.2f;
-            Vector2 center = entry != null ? (Vector2)(Vector3)entry.Position : p;
+            Vector2 center = entry != null ? (Vector2)entry.Position : p;
             for (int sgn = -1; sgn <= 1; sgn += 2)
             {
                 Debris ghost = Debris.Spawn(IceArt.Cube(s, 0), center, s / 0.765625f,
