@@ -95,7 +95,7 @@ namespace MiraVia.Abilities.FreezeRay
 
 		public void AddLayer()
 		{
-			if (IceLayers < 12) IceLayers++;
+			if (IceLayers < RayBounce.MaxLayers) IceLayers++;
 			Refresh();
 			Visual?.SetLayers(IceLayers);
 			IceSounds.Play(IceSounds.Kind.Freeze, 0.8f);

@@ -111,8 +111,8 @@ namespace MiraVia.Abilities.FreezeRay
             {
                 case Shape.Cube:
                     block = NewRenderer("Block", body, IceArt.IceCube, sortingOrder);
-                    block.transform.localScale = new Vector3(size.x / 0.765625f,
-                                                             size.y / 0.765625f, 1f);
+                    block.transform.localScale = new Vector3(size.x / IceArt.CubeFrontFraction,
+                                                             size.y / IceArt.CubeFrontFraction, 1f);
                     AddCubeDecorations();
                     break;
                 case Shape.Ring:
@@ -154,7 +154,7 @@ namespace MiraVia.Abilities.FreezeRay
         {
             float shortest = Mathf.Min(size.x, size.y);
             float unit = Mathf.Min(shortest, 4f);
-            float topY = size.y * 0.5f + size.y * 0.18367347f * 0.4f;
+            float topY = size.y * 0.5f + size.y * IceArt.CubeDepthFraction * 0.4f;
 
             int top = Mathf.Clamp(Mathf.RoundToInt(size.x / 0.95f), 3, 14);
             for (int i = 0; i < top; i++)
@@ -486,7 +486,7 @@ namespace MiraVia.Abilities.FreezeRay
                 if (shape == Shape.Cube)
                 {
                     float unit = Mathf.Min(Mathf.Min(size.x, size.y), 4f);
-                    float topY = size.y * 0.5f + size.y * 0.18367347f * 0.4f;
+                    float topY = size.y * 0.5f + size.y * IceArt.CubeDepthFraction * 0.4f;
                     for (int i = 0; i < 2; i++)
                     {
                         float fx = VisualRandom.Range(-0.35f, 0.35f);

@@ -481,7 +481,7 @@ namespace MiraVia.Abilities.FreezeRay
             Vector2 d = b - a;
             o.transform.localPosition = (a + b) * 0.5f;
             o.transform.localRotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(d.y, d.x) * Mathf.Rad2Deg);
-            o.transform.localScale = new Vector3(d.magnitude + thickness, thickness / 0.25f * 1.6f, 1f);
+            o.transform.localScale = new Vector3(d.magnitude + thickness, thickness / IceArt.LineThickness * 1.6f, 1f);
             SpriteRenderer sr = o.AddComponent<SpriteRenderer>();
             sr.sprite = IceArt.Line;
             sr.sortingLayerID = layer;

@@ -60,7 +60,7 @@ internal static class BeamBounce
 
         // Off the near face, far enough out that the outgoing cast doesn't read the
         // surface it left as a hit at 0.
-        Vec2 bounceFrom = ice.Point + ice.Normal * (Fix)0.12;
+        Vec2 bounceFrom = ice.Point + ice.Normal * RayBounce.StartOffset;
         Vec2 bounceDir = Vec2.NormalizedSafe(dir - ice.Normal * ((Fix)2 * Vec2.Dot(dir, ice.Normal)));
         var range = __instance.maxBeamDistance;
         var after = __instance.RaycastToClosest(bounceFrom, bounceDir, range, __instance.beamHitMask);

@@ -124,7 +124,7 @@ internal static class Patch_Drill_IceDigVisual
             var line = Debris.Spawn(IceArt.Line, tip + (Vector3)(d * len * 0.5f), 1f,
                 new Color(1f, 1f, 1f, 0.9f), layer, order - 1);
             line.transform.rotation = Quaternion.Euler(0f, 0f, a);
-            line.transform.localScale = new Vector3(len, 0.05f * scale / 0.25f * 1.6f, 1f);
+            line.transform.localScale = new Vector3(len, 0.05f * scale / IceArt.LineThickness * 1.6f, 1f);
             line.MaxLife = 0.35f;
             line.FadeStart = 0.3f;
             line.HangTime = 10f;   // on the ice — must not float off or tumble

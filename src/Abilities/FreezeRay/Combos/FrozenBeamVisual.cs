@@ -78,7 +78,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             // ---- 1) ışının çekirdeği: ışının kendi rengi + mavi ----
             part.Core = MakeSprite(root, "Core", IceArt.BeamGlow, order);
             part.Core.transform.localScale = new Vector3(
-                p.Length / 0.125f, p.Thick * 0.8f, 1f);
+                p.Length / IceArt.BeamGlowLength, p.Thick * 0.8f, 1f);
             Color col = Color.Lerp(p.Color, new Color(0.55f, 0.85f, 1f), 0.35f);
             part.Core.color = new Color(col.r, col.g, col.b, 0f);
 
@@ -220,7 +220,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
                 part.Aura.Fade = grow;
 
                 part.Shine.transform.localScale =
-                    new Vector3(Mathf.Max(0.01f, runLength) / 0.125f,
+                    new Vector3(Mathf.Max(0.01f, runLength) / IceArt.BeamGlowLength,
                         p.Thick * 0.18f, 1f);
                 part.Shine.transform.localPosition =
                     new Vector3(-p.Length * 0.5f + runLength * 0.5f,

@@ -35,7 +35,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             Sheet s = Find(platform);
             if (s == null) return false;
             s.Remaining = FreezeTuning.IceSurfaceTime;
-            s.Layers = Mathf.Min(s.Layers + 1, 12);
+            s.Layers = Mathf.Min(s.Layers + 1, RayBounce.MaxLayers);
             return true;
         }
 
@@ -52,7 +52,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
                 if (Fix.Abs(s.FixTrans.position.x - waterHitPos.x) < FreezeTuning.IceSurfaceHalfWidth)
                 {
                     s.Remaining = FreezeTuning.IceSurfaceTime;
-                    s.Layers = Mathf.Min(s.Layers + 1, 12);   // each hit stacks a layer
+                    s.Layers = Mathf.Min(s.Layers + 1, RayBounce.MaxLayers);   // each hit stacks a layer
                     return;
                 }
             }

@@ -97,7 +97,7 @@ internal static class IceTesla
 			if (c.Bridge != platform)
 				continue;
 			c.Remaining = c.Duration;
-			c.Layers = Mathf.Min(c.Layers + 1, 12);
+			c.Layers = Mathf.Min(c.Layers + 1, RayBounce.MaxLayers);
 			return true;
 		}
 		return false;
@@ -195,7 +195,7 @@ internal static class IceTesla
 			if (existing.Parent == parent)
 			{
 				existing.Remaining = existing.Duration;
-				existing.Layers = Mathf.Min(existing.Layers + 1, 12);
+				existing.Layers = Mathf.Min(existing.Layers + 1, RayBounce.MaxLayers);
 				return;
 			}
 		}

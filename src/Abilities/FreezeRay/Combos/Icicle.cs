@@ -135,7 +135,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
 
         private static void AddLayer(Icicle ice)
         {
-            ice.Layers = Mathf.Min(ice.Layers + 1, 12);
+            ice.Layers = Mathf.Min(ice.Layers + 1, RayBounce.MaxLayers);
             ice.Visual?.AddLayer(ice.Layers);
             IceSounds.Play(IceSounds.Kind.Freeze, 0.8f);
         }

@@ -40,7 +40,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             transform.rotation = Quaternion.Euler(0f, 0f, (float)rotation * Mathf.Rad2Deg + 180f);
             float span = half.x * 2f;
             // Drawn a little wider than the body
-            float widthScale = span * 1.35f * width / 0.25f;
+            float widthScale = span * 1.35f * width / IceArt.IcicleSpikeAspect;
             transform.localScale = new Vector3(widthScale, half.y * 2f * 1.08f, 1f);
         }
 

@@ -19,7 +19,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
         static readonly Fix MaxDistance = 100L;
 
         // Isin yansimada tam yuzeyde baslarsa buz icinde vuruyormus gibi donuyor.
-        static readonly Fix StartOffset = (Fix)0.12;
+        internal static readonly Fix StartOffset = (Fix)0.12;
 
         public struct IceHit
         {
@@ -30,7 +30,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             public FrozenEntry Entry;
         }
 
-        const int MaxLayers = 12;
+        internal const int MaxLayers = 12;
 
         public static Fix Boost { get; private set; } = Fix.One;
 

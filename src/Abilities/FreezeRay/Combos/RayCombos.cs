@@ -151,7 +151,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             Vector2 center = entry != null ? (Vector2)entry.Position : p;
             for (int sgn = -1; sgn <= 1; sgn += 2)
             {
-                Debris ghost = Debris.Spawn(IceArt.Cube(s, 0), center, s / 0.765625f,
+                Debris ghost = Debris.Spawn(IceArt.Cube(s, 0), center, s / IceArt.CubeFrontFraction,
                                             new Color(c.r, c.g, c.b, 0.45f), Layer, Order - 1);
                 ghost.Velocity = side * sgn * 3.5f + normal * 1.5f;
                 ghost.Drag = 5f;
@@ -251,7 +251,7 @@ namespace MiraVia.Abilities.FreezeRay.Combos
             transform.rotation = Quaternion.Euler(0f, 0f,
                                                   Mathf.Atan2(dir.y, dir.x) * Mathf.Rad2Deg);
 
-            float length = dist / 0.125f;
+            float length = dist / IceArt.BeamGlowLength;
             outer = Make("glow", layer, order, length);
             core = Make("core", layer, order + 1, length);
             Apply();

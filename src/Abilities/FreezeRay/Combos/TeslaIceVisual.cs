@@ -128,7 +128,7 @@ internal sealed class TeslaIceVisual : MonoBehaviour
             if (stage >= 3) pos += (Vector3)VisualRandom.InsideUnitCircle() * 0.04f;
             shell.Ren.transform.SetPositionAndRotation(
                 new Vector3(pos.x, pos.y, 0f), Quaternion.identity);
-            shell.Ren.transform.localScale = Vector3.one * (cube / 0.765625f);
+            shell.Ren.transform.localScale = Vector3.one * (cube / IceArt.CubeFrontFraction);
             shell.Ren.color = Color.Lerp(new Color(1f, 1f, 1f, 0.7f), new Color(1f, 0.85f, 0.72f, 0.6f), Heat);
         }
     }
